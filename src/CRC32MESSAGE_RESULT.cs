@@ -1,0 +1,17 @@
+namespace VELRORA.DEVICE_FRAMEWORK
+{
+	/// <summary>
+	/// NUM_RESULTS is the count of codes, not a result.
+	/// </summary>
+	public enum CRC32MESSAGE_RESULT
+	{
+		OK = 0,
+		ERR_INVALID_PARAM,
+		ERR_GENERAL,
+		ERR_INVALID_CRC32_GENERATOR,
+		ERR_RESET_CRC32_GENERATOR,
+		ERR_GENERATE_CRC32,
+		ERR_CORRUPTED,
+		NUM_RESULTS
+	}
+}

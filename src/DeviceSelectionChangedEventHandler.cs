@@ -1,0 +1,9 @@
+using System;
+
+namespace VELRORA.DEVICE_FRAMEWORK
+{
+	/// <summary>
+	/// Uses the standard sender and event argument shape.
+	/// </summary>
+	public delegate void DeviceSelectionChangedEventHandler(object sender, EventArgs e);
+}

@@ -1,0 +1,21 @@
+namespace VELRORA.DEVICE_FRAMEWORK
+{
+	/// <summary>
+	/// ERR_INSUFFICIENT_BANDWITH keeps its spelling because callers refer to it by name.
+	/// </summary>
+	public enum PROTOCOL_RESULT
+	{
+		OK = 0,
+		ERR_GENERAL,
+		ERR_CHANNEL_IN_USE,
+		ERR_OS_FAIL,
+		ERR_QUEUE_FULL,
+		ERR_SEND_FAIL,
+		ERR_SEND_TIMEOUT,
+		ERR_RECEIVE_FAIL,
+		ERR_RECEIVE_TIMEOUT,
+		ERR_RECEIVE_BUSY,
+		ERR_OUT_OF_MEMORY,
+		ERR_INSUFFICIENT_BANDWITH
+	}
+}

@@ -1,0 +1,31 @@
+namespace VELRORA.DEVICE_FRAMEWORK
+{
+	/// <summary>
+	/// Server errors mirror ROC_PROTOCOL NACK codes; CONNECTION_ errors are found on this side.
+	/// </summary>
+	public enum ROC_PROTOCOL_EXCEPTION_ERROR
+	{
+		GENERAL = 0x00,
+		OBJECT_NOT_REGISTERED,
+		SERVER_NO_RESPONSE,
+		SERVER_TIMEOUT,
+		SERVER_REQUEST_UNKNOWN,
+		SERVER_OBJECT_UNKNOWN,
+		SERVER_OBJECT_NOT_SELECTED,
+		SERVER_FUNCTION_UNKNOWN,
+		SERVER_FUNCTION_PARAMETER_MISMATCH,
+		CONNECTION_CORRUPTED,
+		CONNECTION_CLOSED,
+		CONNECTION_OUT_OF_SYNC
+	}
+
+	/// <summary>
+	/// Both timeouts are 10000 ms, with -1 meaning wait without a limit.
+	/// </summary>
+	internal enum ROC_CONFIG
+	{
+		SERVER_COMMUNICATION_TIMEOUT = 10000, //[ms]  -1 for NO_TIMEOUT
+		CLIENT_COMMUNICATION_TIMEOUT = 10000, //[ms]  -1 for NO_TIMEOUT
+		ERROR_COUNT_MAX = 5
+	}
+}
