@@ -44,7 +44,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             // Remembers whether the handle was already open, so finally closes it only if
             // Enumerate opened it.
             bool flag = this.Interface.HardwareHandle.IsOpen;
-            if (!flag && (this.Interface.HardwareHandle.Open() != IO_PARAMETER_EXCEPTION_RESULT.OK))
+            if (!flag && (this.Interface.HardwareHandle.Open() != HARDWARE_STREAM_RESULT.OK))
             {
                 return FRAMEWORK_DEVICE_RESULT.ERR_INTERFACE_OPEN_FAILED;
             }
@@ -54,14 +54,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 this.m_OperatingMode = this.Interface.FrameworkIdentification.GetRunMode();
                 // A missing unique ID aborts, while group, serial and firmware fall back to
                 // defaults.
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.UNIQUE_ID, p_Buffer) != IO_PARAMETER_EXCEPTION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.UNIQUE_ID, p_Buffer) != FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     return FRAMEWORK_DEVICE_RESULT.ERR_GET_UNIQUE_ID_FAIL;
                 }
                 // The whole buffer is decoded, so any padding or terminator bytes from the device
                 // stay in the ID string.
                 this.m_UniqueID = System.Text.Encoding.ASCII.GetString(p_Buffer.GetBuffer());
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.DEVICE_GROUP, p_Buffer) == IO_PARAMETER_EXCEPTION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.DEVICE_GROUP, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     this.m_DeviceGroup.Create(p_Buffer.GetBuffer());
                 }
@@ -69,7 +69,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     this.m_DeviceGroup.Create("");
                 }
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.SERIAL, p_Buffer) == IO_PARAMETER_EXCEPTION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.SERIAL, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     this.m_SerialNumber.Create(p_Buffer.GetBuffer());
                 }
@@ -77,14 +77,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     this.m_SerialNumber.Create("");
                 }
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.FIRMWARE_VERSION, p_Buffer) == IO_PARAMETER_EXCEPTION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.FIRMWARE_VERSION, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     SVersionNumber p_Result;
                     uint num;
                     // The version is accepted only if deserializing uses up exactly the returned
                     // bytes. Otherwise the previous firmware version is kept and not reset to
                     // 0.0.0.0.
-                    if ((CStructConverter.Deserialize<SVersionNumber>(out p_Result, p_Buffer.GetBuffer(), 0, out num) == IO_PARAMETER_EXCEPTION_RESULT.OK) && (num == p_Buffer.GetSize()))
+                    if ((CStructConverter.Deserialize<SVersionNumber>(out p_Result, p_Buffer.GetBuffer(), 0, out num) == STRUCT_CONVERTER_RESULT.OK) && (num == p_Buffer.GetSize()))
                     {
                         this.m_FirmwareVersion.Create(p_Result);
                     }
@@ -168,7 +168,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     ok = FRAMEWORK_DEVICE_RESULT.ERR_NO_INTERFACE_PRESENT;
                 }
-                else if (this.m_Interface.Reload() != IO_PARAMETER_EXCEPTION_RESULT.OK)
+                else if (this.m_Interface.Reload() != DEVICE_INTERFACE_RESULT.OK)
                 {
                     ok = FRAMEWORK_DEVICE_RESULT.ERR_INTERFACE_OPEN_FAILED;
                 }

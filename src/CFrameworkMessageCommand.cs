@@ -36,7 +36,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// <returns>FRAMEWORK_RESULT.OK on success.</returns>
         public FRAMEWORK_RESULT Create(UInt16 p_MessageType, ICRC32 p_CRC32)
         {
-            if (base.Create(p_MessageType, p_CRC32) != CCRC32MESSAGE_RESULT.OK)
+            if (base.Create(p_MessageType, p_CRC32) != CRC32MESSAGE_RESULT.OK)
             {
                 return FRAMEWORK_RESULT.ERR_GENERAL;
             }

@@ -42,7 +42,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// <returns>FRAMEWORK_RESULT.OK on success.</returns>
         public FRAMEWORK_RESULT Create(ICRC32 p_CRC32)
         {
-            if (Create((UInt16)FRAMEWORK_TYPE.DATA, p_CRC32) != CCRC32MESSAGE_RESULT.OK)
+            if (Create((UInt16)FRAMEWORK_TYPE.DATA, p_CRC32) != CRC32MESSAGE_RESULT.OK)
             {
                 return FRAMEWORK_RESULT.ERR_GENERAL;
             }

@@ -172,7 +172,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 			IDynamicBuffer p_Buffer,
 			int p_Offset)
 		{	
-			if (CStructConverter.Deserialize(p_ObjectType, p_Buffer.GetBuffer(), (UInt32)p_Offset, out p_Anything) != CStructConverter.RESULT.OK)
+			if (CStructConverter.Deserialize(p_ObjectType, p_Buffer.GetBuffer(), (UInt32)p_Offset, out p_Anything) != STRUCT_CONVERTER_RESULT.OK)
 			{
 				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
 			}

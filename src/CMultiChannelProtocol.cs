@@ -26,7 +26,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         public PROTOCOL_RESULT Create(ICommunicationChannel p_CommunicationChannel) {
             m_CommunicationChannel = p_CommunicationChannel;
 
-            if(m_Factory.Create() != MULTI_CHANNEL_PROTOCOL_RESULT.OK) {
+            if(m_Factory.Create() != MESSAGE_FACTORY_RESULT.OK) {
                 return PROTOCOL_RESULT.ERR_GENERAL;
             }
 
@@ -133,7 +133,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                     tmpSegmentSize = (int)tmpTotalMessageSize - tmpOffset;
                 }
                 
-                if(m_SendMessage.Create(p_ID, tmpOffset, tmpSegmentSize) != MULTI_CHANNEL_PROTOCOL_RESULT.OK) {
+                if(m_SendMessage.Create(p_ID, tmpOffset, tmpSegmentSize) != MESSAGE_RESULT.OK) {
                     m_SendMutex.ReleaseMutex();
                     return PROTOCOL_RESULT.ERR_SEND_FAIL;
                 }                

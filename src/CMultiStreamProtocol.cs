@@ -258,7 +258,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         private void SendSyncAckMessage() {
             // The payload is the sequence already used, so the peer's delta check sees the next
             // data frame as 1.
-            Byte[] tmpPayload = { (Byte)(m_LocalSequenzeNumber - 1) };
+            Byte[] tmpPayload = { m_LocalSequenzeNumber };
             m_ReceiveCrc32.ResetCRC();
             m_ReceiveCrc32.AppendBlock(tmpPayload, tmpPayload.Length);
             m_ReceiveMessage.PayloadSize = (Byte)tmpPayload.Length;

@@ -421,7 +421,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             m_MessageLogger.Log("ENTERING: EnterApplication", UDFU_LOG_ENTRY_TYPE.INFO);
 
             m_MessageLogger.Log("Checking operating mode.", UDFU_LOG_ENTRY_TYPE.INFO);
-            if (m_FrameworkDevice.OperatingMode == FRAMEWORK_MODE.OPERATION)
+            if (m_FrameworkDevice.OperatingMode == FRAMEWORK_MODE.APPLICATION)
             {
                 m_MessageLogger.Log("\tOperating mode: Application.", UDFU_LOG_ENTRY_TYPE.INFO);
                 return UDFU_FLASH_RESULT.OK;
@@ -451,7 +451,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 int l_TimeSlept = 0;
                 do
                 {
-                    if (FrameworkDevice.DeviceManager.GetDevice(m_FrameworkDevice.UniqueID, out l_Device) == FRAMEWORK_DEVICE_RESULT.OK)
+                    if (FrameworkDevice.DeviceManager.GetDevice(m_FrameworkDevice.UniqueID, out l_Device) == DEVICE_MANAGER_RESULT.OK)
                     {
                         m_MessageLogger.Log("Rebooted device found.", UDFU_LOG_ENTRY_TYPE.INFO);
                         // The result of Create is not checked. OK is returned whenever the device
@@ -503,7 +503,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 // opened first. If it cannot be opened, that is reported as busy.
                 if (!m_FrameworkDevice.Interface.HardwareHandle.IsOpen)
                 {
-                    if (m_FrameworkDevice.Interface.HardwareHandle.Open() != IO_RESULT.OK)
+                    if (m_FrameworkDevice.Interface.HardwareHandle.Open() != HARDWARE_STREAM_RESULT.OK)
                     {
                         m_MessageLogger.Log("Trying to open the interface failed.", UDFU_LOG_ENTRY_TYPE.INFO);
                         return UDFU_FLASH_RESULT.ERR_DEVICE_IS_BUSY;
@@ -515,7 +515,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 }
 
                 m_MessageLogger.Log("Calling StartBootloader.", UDFU_LOG_ENTRY_TYPE.INFO);
-                if (m_FrameworkDevice.Interface.FrameworkIdentification.StartBootloader() != ROC_RESULT.OK)
+                if (m_FrameworkDevice.Interface.FrameworkIdentification.StartBootloader() != FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     m_MessageLogger.Log("Calling StartBootloader failed.", UDFU_LOG_ENTRY_TYPE.INFO);
                     return UDFU_FLASH_RESULT.ERR_GENERAL;
@@ -539,7 +539,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 do
                 {
                     IFrameworkDevice l_Device = null;
-                    if (FrameworkDevice.DeviceManager.GetDevice(m_FrameworkDevice.UniqueID, out l_Device) == FRAMEWORK_DEVICE_RESULT.OK)
+                    if (FrameworkDevice.DeviceManager.GetDevice(m_FrameworkDevice.UniqueID, out l_Device) == DEVICE_MANAGER_RESULT.OK)
                     {
                         m_MessageLogger.Log("Rebooted device found.", UDFU_LOG_ENTRY_TYPE.INFO);
 

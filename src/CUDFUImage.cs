@@ -5,26 +5,6 @@ using System.Text;
 
 namespace VELRORA.DEVICE_FRAMEWORK
 {
-    // structure that represents a image header
-    [StructLayout(LayoutKind.Sequential)]
-    public struct SUDFUImageHeader
-    {
-        /// <summary>
-        /// The field order is the wire layout that the bootloader reads. m_HeaderCRC32 must stay
-        /// the last field, because the header CRC covers every byte except the final 4.
-        /// </summary>
-        public uint m_ImageCRC32;
-        public uint m_StartAddress;
-        public int m_Size;
-        public byte m_Flags;
-        public byte m_StorageID;
-        public byte m_NameLength;
-        public byte m_Reserved;
-        public uint m_NameCRC32;
-        public uint m_Version;
-        public uint m_HeaderCRC32;
-    }
-
     /// <summary>
     /// A single image entry: a fixed header followed by an ASCII name of m_NameLength bytes, each
     /// part protected by its own CRC32.
@@ -236,7 +216,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             get
             {
-                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAGS.BOOTABLE) > 0;
+                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAG.BOOTABLE) > 0;
             }
         }
 
@@ -244,7 +224,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             get
             {
-                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAGS.PERFORM_CHECK) > 0;
+                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAG.PERFOM_CHECK) > 0;
             }
         }
 
@@ -252,7 +232,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             get
             {
-                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAGS.IS_CORRUPTED) > 0;
+                return (m_Header.m_Flags & (byte)UDFU_IMAGE_FLAG.CORRUPTED) > 0;
             }
         }
 

@@ -7,26 +7,6 @@ using System.Collections.ObjectModel;
 namespace VELRORA.DEVICE_FRAMEWORK
 {
     /// <summary>
-    /// Struct that represents the image config
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct SUDFUImageConfigHeader
-    {
-        // initial value, must be 0x01
-        public byte m_InitialValue;
-        // image count
-        public ushort m_ImageCount;
-        // name length
-        public byte m_NameLength;
-        // name crc
-        public uint m_NameCRC32;
-        // header crc
-        public uint m_HeaderCRC32;
-        // version
-        public uint m_Version;
-    }
-
-    /// <summary>
     /// Class that represents an UDFU image config
     /// </summary>
     public class CUDFUImageConfig

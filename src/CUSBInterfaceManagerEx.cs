@@ -565,7 +565,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 					{
 						// Only an app-disconnected device is probed; any other state returns at
 						// once and counts as present.
-						if(p_USBDeviceInfo.Device.ConnectionState == USB_DEVICE_INFO_CONNECTION_STATE.APP_DISCONNECTED)
+						if(p_USBDeviceInfo.Device.ConnectionState == DEVICE_CONNECTION_STATE.CLOSED)
 						{									
 							p_USBDeviceInfo.Device.Open();
 							p_USBDeviceInfo.Device.Close();

@@ -41,7 +41,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 return FRAMEWORK_INTERFACE_RESULT.ERR_GENERAL;
             }
 
-            if (m_Channel.SetMessageFactory(m_MessageFactory) != PROTOCOL_RESULT.OK)
+            if (m_Channel.SetMessageFactory(m_MessageFactory) != COMMUNICATION_RESULT.OK)
             {
                 return FRAMEWORK_INTERFACE_RESULT.ERR_GENERAL;
             }
@@ -49,7 +49,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             //
             // Set protocol level timeout value.
             //
-            if (m_Channel.SetTimeout(CHANNEL_TIMEOUT) != PROTOCOL_RESULT.OK)
+            if (m_Channel.SetTimeout(CHANNEL_TIMEOUT) != COMMUNICATION_RESULT.OK)
             {
                 return FRAMEWORK_INTERFACE_RESULT.ERR_GENERAL;
             }
@@ -89,7 +89,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             CMessage l_Message;
 
-            if (m_Channel.RecvMessage(out l_Message) != PROTOCOL_RESULT.OK)
+            if (m_Channel.RecvMessage(out l_Message) != COMMUNICATION_RESULT.OK)
             {
                 return FRAMEWORK_INTERFACE_RESULT.ERR_CONNECTION_CORRUPTED;
             }
@@ -242,8 +242,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             // Any other acknowledge value is treated as invalid and p_Application stays
             // CURRENT_INVALID.
-            if ((l_AckResponse == FRAMEWORK_ACK_RESPONSE.FIRMWARE_APPLICATION) ||
-                (l_AckResponse == FRAMEWORK_ACK_RESPONSE.BOOTLOAD_APPLICATION))
+            if ((l_AckResponse == FRAMEWORK_ACK_RESPONSE.CURRENT_APPLICATION) ||
+                (l_AckResponse == FRAMEWORK_ACK_RESPONSE.CURRENT_BOOTLOADER))
             {
                 p_Application   = l_AckResponse;
                 return FRAMEWORK_INTERFACE_RESULT.OK;
@@ -318,7 +318,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 //
                 // Send request.
                 //
-                if (m_Channel.SendMessage(p_SendMessage) != PROTOCOL_RESULT.OK)
+                if (m_Channel.SendMessage(p_SendMessage) != COMMUNICATION_RESULT.OK)
                 {
                     //
                     // Send again...
@@ -334,7 +334,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 // Receive message (ACK/NACK/DATA)
                 //
                 CMessage l_Message;
-                if (m_Channel.RecvMessage(out l_Message) != PROTOCOL_RESULT.OK)
+                if (m_Channel.RecvMessage(out l_Message) != COMMUNICATION_RESULT.OK)
                 {
                     if (l_ErrorCount++ >= MAX_ERROR)
                     {
@@ -348,7 +348,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 CCRC32Message l_CCRC32Message = (CCRC32Message)l_Message;
 
                 // Messages failing the CRC check are retried like lost messages.
-                if ((l_CCRC32Message == null) || (l_CCRC32Message.Verify(m_Crc) != CCRC32MESSAGE_RESULT.OK))
+                if ((l_CCRC32Message == null) || (l_CCRC32Message.Verify(m_Crc) != CRC32MESSAGE_RESULT.OK))
                 {
                     if (l_ErrorCount++ >= MAX_ERROR)
                     {
@@ -373,7 +373,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     case FRAMEWORK_TYPE.NACK:
                         CFrameworkMessageCommand l_FrameworkMessageCommand = (CFrameworkMessageCommand)l_CCRC32Message;
                         if ((l_FrameworkMessageCommand == null) || 
-                            (l_FrameworkMessageCommand.GetCommand() == (ushort)FRAMEWORK_REQUEST.REQ_RESEND))
+                            (l_FrameworkMessageCommand.GetCommand() == (ushort)FRAMEWORK_NACK_RESPONSE.CORRUPT))
                         {
                             if (l_ErrorCount++ >= MAX_ERROR)
                             {
@@ -407,7 +407,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             m_Channel.SetTimeout(1);
 
             CMessage l_Message;
-            while (m_Channel.RecvMessage(out l_Message) == PROTOCOL_RESULT.OK)
+            while (m_Channel.RecvMessage(out l_Message) == COMMUNICATION_RESULT.OK)
             {
             }
 

@@ -1,0 +1,58 @@
+using System.Linq;
+using Usb.Win32;
+using VELRORA.DEVICE_FRAMEWORK;
+using Xunit;
+
+public class MultiStreamTests
+{
+    private static CUSBHIDDevice OpenDevice(string p_Path)
+    {
+        CUSBHIDDevice l_Device = new CUSBHIDDevice(p_Path);
+        l_Device.AddReportDescriptor(new CUSBHIDReportDescriptor(2, 8));
+        l_Device.AddReportDescriptor(new CUSBHIDReportDescriptor(4, 16));
+        l_Device.AddReportDescriptor(new CUSBHIDReportDescriptor(6, 32));
+        l_Device.AddReportDescriptor(new CUSBHIDReportDescriptor(8, 63));
+        return l_Device;
+    }
+
+    [Fact]
+    public void StreamCarriesBytesBothWays()
+    {
+        string l_HostPath = @"\\?\hid#vid_1234&pid_0001#multistream#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+        string l_DevicePath = Win32Hid.Plug(l_HostPath, 0x1234, 0x0001);
+        try
+        {
+            CUSBHardwareMultiStream l_Host = new CUSBHardwareMultiStream();
+            l_Host.Create(OpenDevice(l_HostPath), 0);
+            CUSBHardwareMultiStream l_Device = new CUSBHardwareMultiStream();
+            l_Device.Create(OpenDevice(l_DevicePath), 0);
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Host.Open());
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Device.Open());
+
+            ICommunicationStream l_HostStream, l_DeviceStream;
+            l_Host.AcquireStream(7, out l_HostStream);
+            l_Device.AcquireStream(7, out l_DeviceStream);
+            foreach (ICommunicationStream l_Stream in new[] { l_HostStream, l_DeviceStream })
+            {
+                l_Stream.InputTimeout = 5000;
+                l_Stream.OutputTimeout = 5000;
+            }
+
+            byte[] l_Sent = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            foreach (var l_Pair in new[] { new[] { l_HostStream, l_DeviceStream }, new[] { l_DeviceStream, l_HostStream } })
+            {
+                l_Pair[0].Put(l_Sent, l_Sent.Length);
+                l_Pair[0].Flush();
+                byte[] l_Received = new byte[l_Sent.Length];
+                l_Pair[1].Get(l_Received, l_Received.Length);
+                Assert.Equal(l_Sent, l_Received);
+            }
+            l_Host.Close();
+            l_Device.Close();
+        }
+        finally
+        {
+            Win32Hid.Unplug(l_HostPath);
+        }
+    }
+}
