@@ -178,8 +178,10 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                             }
                             break;
                         case 4:
-                            // Answering a sync request with the last used local sequence lets the
-                            // peer expect m_LocalSequenzeNumber plus one next.
+                            // A sync request carries the peer's last used sequence, so its next
+                            // data frame is seen as 1. Answering with the last used local sequence
+                            // lets the peer expect m_LocalSequenzeNumber plus one next.
+                            m_RemoteSequenzeNumber = m_ReceiveMessage.SequenzeNumber;
                             SendSyncAckMessage();
                             m_IsConnected = true;
                             m_ConnectedEvent.Set();

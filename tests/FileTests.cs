@@ -18,14 +18,14 @@ public class FileTests
         return Enumerable.Range(0, p_Count).Select(i => (byte)(i * 7 + p_Seed)).ToArray();
     }
 
-    internal static CUDFUFileImageConfig CreateFileConfig(uint p_Address1, uint p_Address2, string p_Group)
+    internal static CUDFUFileImageConfig CreateFileConfig(uint p_Address1, uint p_Address2, string p_Group, byte p_StorageID2 = 0)
     {
         CVersionNumber l_Version = new CVersionNumber();
         l_Version.Create(2, 1, 0, 5);
         CUDFUFileImage l_Application = new CUDFUFileImage();
         l_Application.Create(Bytes(3000, 1), p_Address1, 0, (byte)UDFU_IMAGE_FLAG.BOOTABLE, "application", l_Version);
         CUDFUFileImage l_Data = new CUDFUFileImage();
-        l_Data.Create(Bytes(100, 2), p_Address2, 0, 0, "data", l_Version);
+        l_Data.Create(Bytes(100, 2), p_Address2, p_StorageID2, 0, "data", l_Version);
         CDeviceGroup l_Group = new CDeviceGroup();
         l_Group.Create(p_Group);
         CUDFUFileImageConfig l_Config = new CUDFUFileImageConfig();

@@ -16,7 +16,7 @@ public class MultiStreamTests
     }
 
     [Fact]
-    public void StreamCarriesBytesBothWays()
+    public void StreamCarriesBytesBothWaysAndResyncsWithANewHub()
     {
         string l_HostPath = @"\\?\hid#vid_1234&pid_0001#multistream#{4d1e55b2-f16f-11cf-88cb-001111000030}";
         string l_DevicePath = Win32Hid.Plug(l_HostPath, 0x1234, 0x0001);
@@ -48,6 +48,19 @@ public class MultiStreamTests
                 Assert.Equal(l_Sent, l_Received);
             }
             l_Host.Close();
+
+            CUSBHardwareMultiStream l_NewHost = new CUSBHardwareMultiStream();
+            l_NewHost.Create(OpenDevice(l_HostPath), 0);
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_NewHost.Open());
+            l_NewHost.AcquireStream(7, out l_HostStream);
+            l_HostStream.InputTimeout = 5000;
+            l_HostStream.OutputTimeout = 5000;
+            l_HostStream.Put(l_Sent, 10);
+            l_HostStream.Flush();
+            byte[] l_Again = new byte[10];
+            l_DeviceStream.Get(l_Again, 10);
+            Assert.Equal(l_Sent.Take(10), l_Again);
+            l_NewHost.Close();
             l_Device.Close();
         }
         finally
