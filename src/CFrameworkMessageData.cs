@@ -68,7 +68,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         /// <summary>Set the number of valid data in the data buffer.</summary>
         /// <param name="p_ValidData">Number of valid data in data buffer.</param>
-        private void SetValidData(int p_ValidData)
+        public void SetValidData(int p_ValidData)
         {
             // The valid count is clamped to the buffer size; e.g. 100 into a 64-byte buffer
             // becomes 64.

@@ -147,6 +147,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             // p_Data must not be null; its length sets the buffer size.
             l_MessageData.GetDataBuffer().AllocateBuffer(p_Data.Length);
             Array.Copy(p_Data, l_MessageData.GetDataBuffer().GetBuffer(), p_Data.Length);
+            l_MessageData.SetValidData(p_Data.Length);
 
             CMessage l_AckMessage;
             l_Result    = ExchangeMessage(l_MessageData, out l_AckMessage);
@@ -205,13 +206,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
             SynchronizeConnection();
 
             FRAMEWORK_ACK_RESPONSE  l_AckResponse;
-            FRAMEWORK_INTERFACE_RESULT l_Result    = ExchangeRequest(FRAMEWORK_REQUEST.GET_APPLICATION_TYPE, out l_AckResponse);
+            FRAMEWORK_INTERFACE_RESULT l_Result    = ExchangeRequest(FRAMEWORK_REQUEST.PING, out l_AckResponse);
             if (l_Result != FRAMEWORK_INTERFACE_RESULT.OK)
             {
                 return l_Result;
             }
 
-            // A ping counts only when the device answers the application-type request with PING.
+            // A ping counts only when the device answers the ping request with PING.
             if (l_AckResponse != FRAMEWORK_ACK_RESPONSE.PING)
             {
                 return FRAMEWORK_INTERFACE_RESULT.ERR_ANSWER_INVALID;
