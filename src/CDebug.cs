@@ -49,8 +49,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         }
 
         /// <summary>
-        /// Only adjusts Debug.IndentLevel and the stored depth; the text itself is never written
-        /// here.
+        /// Adjusts Debug.IndentLevel and the stored depth, then writes the text at that indent.
         /// </summary>
         public static void Out(string p_DebugOutput)
         {
@@ -78,6 +77,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     }
 
                     Debug.IndentLevel = indentLevel;
+                    Debug.WriteLine(p_DebugOutput);
 
                     // Enter raises the indent only after its own line is placed, so only the calls
                     // nested inside it are indented.

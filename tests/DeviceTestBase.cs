@@ -42,7 +42,7 @@ public abstract class DeviceTestBase : IDisposable
         return l_Stub;
     }
 
-    protected static T WaitFor<T>(Func<T> p_Find, int p_TimeoutMs = 15000) where T : class
+    internal static T WaitFor<T>(Func<T> p_Find, int p_TimeoutMs = 15000) where T : class
     {
         Stopwatch l_Watch = Stopwatch.StartNew();
         T l_Found;

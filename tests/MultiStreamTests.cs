@@ -68,4 +68,41 @@ public class MultiStreamTests
             Win32Hid.Unplug(l_HostPath);
         }
     }
+
+    [Fact]
+    public void StreamSurvivesCorruptionAndLoss()
+    {
+        string l_HostPath = @"\\?\hid#vid_1234&pid_0001#faults#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+        string l_DevicePath = Win32Hid.Plug(l_HostPath, 0x1234, 0x0001);
+        try
+        {
+            ICommunicationStream[] l_Streams = new ICommunicationStream[2];
+            string[] l_Paths = { l_HostPath, l_DevicePath };
+            for (int i = 0; i < 2; i++)
+            {
+                CUSBHardwareStream l_Hardware = new CUSBHardwareStream();
+                l_Hardware.Create(OpenDevice(l_Paths[i]), 0);
+                Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Hardware.Open());
+                CRandomFaultStream l_Faults = new CRandomFaultStream();
+                l_Faults.Create(l_Hardware, 5, 5);
+                CMultiStreamProtocol l_Protocol = new CMultiStreamProtocol();
+                l_Protocol.Create(l_Faults);
+                l_Protocol.Reset(1000);
+                l_Protocol.AcquireStream(5, out l_Streams[i]);
+                l_Streams[i].InputTimeout = 20000;
+                l_Streams[i].OutputTimeout = 20000;
+            }
+
+            byte[] l_Sent = Enumerable.Range(0, 2000).Select(i => (byte)(i * 13)).ToArray();
+            l_Streams[0].Put(l_Sent, l_Sent.Length);
+            l_Streams[0].Flush();
+            byte[] l_Received = new byte[l_Sent.Length];
+            l_Streams[1].Get(l_Received, l_Received.Length);
+            Assert.Equal(l_Sent, l_Received);
+        }
+        finally
+        {
+            Win32Hid.Unplug(l_HostPath);
+        }
+    }
 }
