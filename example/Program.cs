@@ -29,7 +29,11 @@ public static class Program
         l_InterfaceManager.Create();
         try
         {
-            l_DeviceAdded.WaitOne();
+            if (!l_DeviceAdded.WaitOne(30000))
+            {
+                Console.WriteLine("No device found.");
+                return 1;
+            }
             Console.WriteLine("Device {0}: group {1}, serial {2}, firmware {3}, mode {4}",
                 l_Device.UniqueID, l_Device.DeviceGroup, l_Device.SerialNumber, l_Device.FirmwareVersion, l_Device.OperatingMode);
             if (p_Args.Length < 2)

@@ -3,6 +3,16 @@ using Xunit;
 
 public class NumberTests
 {
+    private static T RoundTrip<T>(T p_Object) where T : ISerializable, new()
+    {
+        byte[] l_Buffer = new byte[64];
+        int l_Written;
+        CArchive.SerializeToBuffer(p_Object, l_Buffer, l_Buffer.Length, out l_Written);
+        T l_Read = new T();
+        CArchive.DeserializeFromBuffer(l_Read, l_Buffer, l_Written);
+        return l_Read;
+    }
+
     [Fact]
     public void SerialNumberIsBuiltAndParsedWithItsCheckDigit()
     {
@@ -53,11 +63,7 @@ public class NumberTests
         Assert.True(l_Older < l_Version);
         Assert.False(l_Version == l_Older);
 
-        byte[] l_Buffer = new byte[8];
-        int l_Written;
-        CArchive.SerializeToBuffer(l_Version, l_Buffer, l_Buffer.Length, out l_Written);
-        CVersionNumber l_Read = new CVersionNumber();
-        CArchive.DeserializeFromBuffer(l_Read, l_Buffer, l_Written);
+        CVersionNumber l_Read = RoundTrip(l_Version);
         Assert.Equal("1.2.10.0", l_Read.ToString());
         Assert.True(l_Read == l_Version);
 
@@ -78,11 +84,6 @@ public class NumberTests
         Assert.True(l_Group == l_Other);
         Assert.False(l_Group == new CDeviceGroup());
 
-        byte[] l_Buffer = new byte[64];
-        int l_Written;
-        CArchive.SerializeToBuffer(l_Group, l_Buffer, l_Buffer.Length, out l_Written);
-        CDeviceGroup l_Read = new CDeviceGroup();
-        CArchive.DeserializeFromBuffer(l_Read, l_Buffer, l_Written);
-        Assert.Equal("sensors/pressure/v2", l_Read.ToString());
+        Assert.Equal("sensors/pressure/v2", RoundTrip(l_Group).ToString());
     }
 }

@@ -493,10 +493,7 @@ namespace Stubs
 
         private int GetInt()
         {
-            GetForward();
-            int l_Value;
-            m_Stream.Get(out l_Value);
-            return l_Value;
+            return (int)GetUInt();
         }
 
         private CDynamicHeapBuffer GetBuffer()
