@@ -94,7 +94,7 @@ public class TreeViewTests : DeviceTestBase
 
             l_StubB.Unplug();
             Assert.True(PowerLEDTests.PumpUntil(() => l_Type.Nodes.Count == 1, 15000));
-            Assert.Equal(1, l_Root.Nodes.Count);
+            Assert.Single(l_Root.Nodes);
             l_StubA.Unplug();
             Assert.True(PowerLEDTests.PumpUntil(() => l_Root.Nodes.Count == 0, 15000));
         }
