@@ -84,7 +84,7 @@ public class MultiStreamTests
                 l_Hardware.Create(OpenDevice(l_Paths[i]), 0);
                 Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Hardware.Open());
                 CRandomFaultStream l_Faults = new CRandomFaultStream();
-                l_Faults.Create(l_Hardware, 5, 5);
+                l_Faults.Create(l_Hardware, 1, 1);
                 CMultiStreamProtocol l_Protocol = new CMultiStreamProtocol();
                 l_Protocol.Create(l_Faults);
                 l_Protocol.Reset(1000);
@@ -93,7 +93,7 @@ public class MultiStreamTests
                 l_Streams[i].OutputTimeout = 20000;
             }
 
-            byte[] l_Sent = Enumerable.Range(0, 2000).Select(i => (byte)(i * 13)).ToArray();
+            byte[] l_Sent = Enumerable.Range(0, 4000).Select(i => (byte)(i * 13)).ToArray();
             l_Streams[0].Put(l_Sent, l_Sent.Length);
             l_Streams[0].Flush();
             byte[] l_Received = new byte[l_Sent.Length];

@@ -64,16 +64,6 @@ namespace Stubs
             SetFirmwareVersion(l_Version);
         }
 
-        public string HostPath
-        {
-            get { return m_HostPath; }
-        }
-
-        public FRAMEWORK_MODE Mode
-        {
-            get { return m_Mode; }
-        }
-
         public byte[] ReadMemory(uint p_Address, int p_Size)
         {
             lock (m_Flash)
