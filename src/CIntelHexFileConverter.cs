@@ -158,9 +158,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             using (StreamWriter l_Stream = new StreamWriter(p_Filename, false, Encoding.ASCII))
             {
+                uint l_UpperOffset = 0x00000000;
                 foreach (KeyValuePair<uint, byte[]> l_KV in p_Images)
                 {
-                    uint l_UpperOffset = 0x00000000;
                     uint l_MaxBytesPerLine = 0x10;
                     uint l_Index = 0;
                     uint l_CurrentByteCount = 0;

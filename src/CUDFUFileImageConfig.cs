@@ -133,7 +133,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 return p_Image1.udfuImage.StorageID - p_Image2.udfuImage.StorageID;
             }
-            return (int)p_Image1.udfuImage.StartAddress - (int)p_Image2.udfuImage.StartAddress;
+            return p_Image1.udfuImage.StartAddress.CompareTo(p_Image2.udfuImage.StartAddress);
         }
 
         /// <summary>

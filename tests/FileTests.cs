@@ -77,12 +77,16 @@ public class FileTests
         string l_File = TempFile(".hex");
         try
         {
-            byte[] l_Image = Bytes(70, 5);
+            byte[] l_High = Bytes(200, 5);
+            byte[] l_Low = Bytes(300, 6);
             CIntelHexFileConverter l_Converter = new CIntelHexFileConverter();
-            Assert.Equal(FILE_CONVERTER.OK, l_Converter.WriteToFile(l_File, new Dictionary<uint, byte[]> { { 0x0001FFE0, l_Image } }));
+            Assert.Equal(FILE_CONVERTER.OK, l_Converter.WriteToFile(l_File, new Dictionary<uint, byte[]> { { 0x0002FFA0, l_High }, { 0x00000F00, l_Low } }));
             Dictionary<uint, byte[]> l_Images;
             Assert.Equal(FILE_CONVERTER.OK, l_Converter.ReadFormFile(l_File, out l_Images));
-            Assert.Equal(l_Image, l_Images[0x0001FFE0]);
+            byte[] l_Read = l_Images[0x00000F00];
+            Assert.Equal(0x0002FFA0 + 200 - 0x0F00, l_Read.Length);
+            Assert.Equal(l_Low, l_Read.Take(300));
+            Assert.Equal(l_High, l_Read.Skip(0x0002FFA0 - 0x0F00));
 
             string[] l_Lines = File.ReadAllLines(l_File);
             l_Lines[1] = l_Lines[1].Substring(0, l_Lines[1].Length - 2) + "00";
@@ -154,5 +158,11 @@ public class FileTests
         CUDFUFileImageConfig l_Overlapping = CreateFileConfig(0x8000, 0x8800, "sensors/pressure");
         l_Overlapping.Images[1].udfuImage.Create(l_Overlapping.Images[1].udfuImage.CRC32, 0x8800, 100, 0, (byte)UDFU_IMAGE_FLAG.PERFOM_CHECK, "data", l_Overlapping.Version);
         Assert.Equal(UDFU_IMAGE_RESULT.ERR_IMAGE_OVERLAPS, new CUDFUImageConfig().Create(l_Overlapping));
+
+        CUDFUFileImage l_Low = new CUDFUFileImage();
+        l_Low.Create(Bytes(100, 3), 0x08000000, 0, (byte)UDFU_IMAGE_FLAG.BOOTABLE, "low", l_Overlapping.Version);
+        CUDFUFileImage l_High = new CUDFUFileImage();
+        l_High.Create(Bytes(100, 4), 0x90000000, 0, 0, "high", l_Overlapping.Version);
+        Assert.Equal(UDFU_IMAGE_RESULT.OK, new CUDFUFileImageConfig().Create("far", l_Overlapping.Version, new List<CUDFUFileImage> { l_High, l_Low }, l_Overlapping.DeviceGroups));
     }
 }
