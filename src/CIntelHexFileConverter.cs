@@ -54,7 +54,6 @@ namespace VELRORA.DEVICE_FRAMEWORK
                         {
                             case INTEL_HEX_LINE_TYPE.START_SEGMENT_ADDRESS:
                             case INTEL_HEX_LINE_TYPE.START_LINEAR_ADDRESS:
-                                l_ExtendedHexLine = true;
                                 break;
                             case INTEL_HEX_LINE_TYPE.EXTENDED_SEGMENT_ADDRESS:
                             case INTEL_HEX_LINE_TYPE.EXTENDED_LINEAR_ADDRESS:
@@ -132,6 +131,11 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     l_HighestAddress = l_KVPair.Key + (uint)l_KVPair.Value.Length;
                 }
+            }
+
+            if (l_AddressDict.Count == 0)
+            {
+                return FILE_CONVERTER.OK;
             }
 
             byte[] l_BinaryImage = new byte[l_HighestAddress - l_LowestAddress];

@@ -29,6 +29,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// <returns>Result value with an information about the process.</returns>
         public FILE_CONVERTER Create(string p_Line)
         {
+            if (p_Line.Length == 0)
+            {
+                return FILE_CONVERTER.ERR_DATA_CORRUPTED;
+            }
             byte[] l_Line = HexStringToByteArray(p_Line.Substring(1));
 
             byte l_Checksum = 0x00;

@@ -113,7 +113,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
             for (int i = 0, n = m_Images.Count - 1; i < n; i++)
             {
                 CUDFUImage l_CurrentImage = m_Images[i].udfuImage;
-                if (l_CurrentImage.StartAddress + l_CurrentImage.Size > m_Images[i + 1].udfuImage.StartAddress)
+                if (l_CurrentImage.StorageID == m_Images[i + 1].udfuImage.StorageID
+                    && l_CurrentImage.StartAddress + l_CurrentImage.Size > m_Images[i + 1].udfuImage.StartAddress)
                 {
                     return UDFU_IMAGE_RESULT.ERR_IMAGE_OVERLAPS;
                 }

@@ -178,6 +178,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             }
             catch (CSerializationException)
             {
+                p_FileImageConfig = null;
                 return UDFU_FILE_RESULT.ERR_DATA_CORRUPTED;
             }
 

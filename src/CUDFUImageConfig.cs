@@ -44,13 +44,12 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             ushort image_count = 0;
             // see how many images are bootable
+            m_Images.Clear();
             foreach (CUDFUFileImage image in p_FileImageConfig.Images)
             {
                 if (image.udfuImage.PerformCheck || image.udfuImage.Bootable)
                 {
                     image_count++;
-                    // Images are appended without clearing, so calling Create twice accumulates
-                    // images from both calls.
                     m_Images.Add(image.udfuImage);
                 }
             }
@@ -81,6 +80,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// <returns>Result</returns>
         public UDFU_IMAGE_RESULT Create(byte[] p_Buffer)
         {
+            m_IsValid = false;
             m_Images.Clear();
             CCRC32 crc32 = new CCRC32();
             crc32.Create();
@@ -194,8 +194,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             // check name CRC
             if (m_Header.m_NameCRC32 != CalculateNameCRC32())
             {
-                // A name CRC mismatch is reported as ERR_VERSION_INVALID, not ERR_DATA_CORRUPTED.
-                return UDFU_IMAGE_RESULT.ERR_VERSION_INVALID;
+                return UDFU_IMAGE_RESULT.ERR_DATA_CORRUPTED;
             }
             // verfiy all images
             foreach (CUDFUImage image in m_Images)

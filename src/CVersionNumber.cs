@@ -106,9 +106,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         public static bool operator !=( CVersionNumber p_Version1, CVersionNumber p_Version2)
         {
-            return (p_Version1.Major != p_Version2.Major) || (p_Version1.Minor !=
-                p_Version2.Minor) || (p_Version1.Sub != p_Version2.Sub) || (p_Version1.Build !=
-                p_Version2.Build);                
+            return !(p_Version1 == p_Version2);
         }
 
         public static bool operator >( CVersionNumber p_Version1, CVersionNumber p_Version2)

@@ -576,8 +576,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             ushort value = 0;
             SETTINGS_RESULT result = GetSetting(p_Path, out value);
-            // The value is parsed as ushort, so text from 0 to 65535 is accepted and then narrowed
-            // to byte. On failure the ushort stays 0 and p_Value is 0.
+            // The value is parsed as ushort; text above 255 is out of range and gives ERR_GENERAL,
+            // as an overflow does in the other overloads. On failure p_Value is 0.
+            if (result == SETTINGS_RESULT.OK && value > byte.MaxValue)
+            {
+                value = 0;
+                result = SETTINGS_RESULT.ERR_GENERAL;
+            }
             p_Value = (byte)value;
             return result;
         }

@@ -92,6 +92,12 @@ public class FileTests
             l_Lines[1] = l_Lines[1].Substring(0, l_Lines[1].Length - 2) + "00";
             File.WriteAllLines(l_File, l_Lines);
             Assert.Equal(FILE_CONVERTER.ERR_DATA_CORRUPTED, l_Converter.ReadFormFile(l_File, out l_Images));
+
+            File.WriteAllLines(l_File, new[] { ":0400000508000000EF", CIntelHexLine.GetDataHexLine(0x0010, l_Low, 4), CIntelHexLine.GetEOFHexLine() });
+            Assert.Equal(FILE_CONVERTER.OK, l_Converter.ReadFormFile(l_File, out l_Images));
+            Assert.Equal(l_Low.Take(4), l_Images[0x0010]);
+            File.AppendAllText(l_File, "\n");
+            Assert.Equal(FILE_CONVERTER.ERR_DATA_CORRUPTED, l_Converter.ReadFormFile(l_File, out l_Images));
             Assert.Equal(FILE_CONVERTER.ERR_FILE_NOT_FOUND, l_Converter.ReadFormFile(l_File + ".missing", out l_Images));
         }
         finally
@@ -153,7 +159,11 @@ public class FileTests
         Assert.Equal(UDFU_IMAGE_RESULT.OK, l_Read.Verify());
 
         l_Stored[1] ^= 0x01;
-        Assert.Equal(UDFU_IMAGE_RESULT.ERR_DATA_CORRUPTED, new CUDFUImageConfig().Create(l_Stored));
+        Assert.Equal(UDFU_IMAGE_RESULT.ERR_DATA_CORRUPTED, l_Read.Create(l_Stored));
+        Assert.False(l_Read.IsValid);
+
+        CUDFUFileImageConfig l_TwoStorages = CreateFileConfig(0x8000, 0x8100, "sensors/pressure", 1);
+        Assert.Equal(UDFU_IMAGE_RESULT.OK, new CUDFUFileImageConfig().Create("two", l_TwoStorages.Version, l_TwoStorages.Images, l_TwoStorages.DeviceGroups));
 
         CUDFUFileImageConfig l_Overlapping = CreateFileConfig(0x8000, 0x8800, "sensors/pressure");
         l_Overlapping.Images[1].udfuImage.Create(l_Overlapping.Images[1].udfuImage.CRC32, 0x8800, 100, 0, (byte)UDFU_IMAGE_FLAG.PERFOM_CHECK, "data", l_Overlapping.Version);

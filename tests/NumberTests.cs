@@ -62,6 +62,7 @@ public class NumberTests
         Assert.True(l_Version > l_Older);
         Assert.True(l_Older < l_Version);
         Assert.False(l_Version == l_Older);
+        Assert.True(l_Version != null);
 
         CVersionNumber l_Read = RoundTrip(l_Version);
         Assert.Equal("1.2.10.0", l_Read.ToString());

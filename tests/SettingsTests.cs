@@ -48,6 +48,9 @@ public class SettingsTests
         int l_Value;
         Assert.Equal(SETTINGS_RESULT.ERR_SECTION_NOT_FOUND, l_Settings.GetSetting("DEVICE/MISSING", out l_Value));
         Assert.Equal(SETTINGS_RESULT.ERR_INVALID_SETTINGS_FORMAT, l_Settings.GetSetting("DEVICE/NAME", out l_Value));
+        byte l_Byte;
+        l_Settings.SetSetting("DEVICE/ID", 300);
+        Assert.Equal(SETTINGS_RESULT.ERR_GENERAL, l_Settings.GetSetting("DEVICE/ID", out l_Byte));
         CMeanValue l_Mean;
         Assert.Equal(SETTINGS_RESULT.ERR_SECTION_NOT_FOUND, l_Settings.GetSetting("DEVICE", out l_Mean));
         Assert.Null(l_Mean);
