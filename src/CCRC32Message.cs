@@ -29,6 +29,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		public CCRC32Message(CCRC32Message p_Message): base (p_Message)
 		{
 			m_Data				= p_Message.m_Data;
+			m_CRC32				= p_Message.m_CRC32;
 		}
 
 		public abstract void AppendCRC32(ICRC32 p_CRC32);
@@ -138,12 +139,18 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		public override MESSAGE_RESULT Deserialize(IDynamicBuffer p_Buffer)
 		{
 			// parses serialized header information
-			base.Deserialize(p_Buffer);
+			if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+			{
+				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+			}
 
 			// Convert data and target buffer accordingly
 			object tmpData;
 			int bufferPosition = base.GetSizeSerialized();
-			DeserializeObject(typeof(SData), out tmpData, p_Buffer, bufferPosition);
+			if (DeserializeObject(typeof(SData), out tmpData, p_Buffer, bufferPosition) != MESSAGE_RESULT.OK)
+			{
+				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+			}
 			m_Data = (SData)tmpData;
 
 			return MESSAGE_RESULT.OK;

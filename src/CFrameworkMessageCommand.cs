@@ -94,7 +94,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             // Serialize base class.
             //
-            base.Serialize(p_Buffer);
+            if (base.Serialize(p_Buffer) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_GENERAL;
+            }
 
             SerializeObject(m_Data, p_Buffer, l_Offset);
             l_Offset    += Marshal.SizeOf(m_Data);
@@ -112,11 +115,17 @@ namespace VELRORA.DEVICE_FRAMEWORK
             //
             int l_Offset    = base.GetSizeSerialized();
 
-            base.Deserialize(p_Buffer);
+            if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+            }
 
 
             Object l_SignatureSAM3UID;
-            DeserializeObject(typeof(SData), out l_SignatureSAM3UID, p_Buffer, l_Offset);
+            if (DeserializeObject(typeof(SData), out l_SignatureSAM3UID, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+            }
             m_Data  = (SData)l_SignatureSAM3UID;
 
             return MESSAGE_RESULT.OK;

@@ -120,7 +120,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             // Serialize base class.
             //
-            base.Serialize(p_Buffer);
+            if (base.Serialize(p_Buffer) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_GENERAL;
+            }
 
             SerializeObject(m_Data, p_Buffer, l_Offset);
             l_Offset    += Marshal.SizeOf(m_Data); 
@@ -149,11 +152,17 @@ namespace VELRORA.DEVICE_FRAMEWORK
             //
             int l_Offset        = base.GetSizeSerialized();
 
-            base.Deserialize(p_Buffer);
+            if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+            }
 
             // Deserialize command..
             Object l_ConfigurePorts;
-            DeserializeObject(typeof(SData), out l_ConfigurePorts, p_Buffer, l_Offset);
+            if (DeserializeObject(typeof(SData), out l_ConfigurePorts, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
+            {
+                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+            }
             m_Data    = (SData)l_ConfigurePorts;
 
             l_Offset    += Marshal.SizeOf(m_Data);

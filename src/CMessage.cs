@@ -124,9 +124,11 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		{	
 			// Convert data and target buffer accordingly
 			object tmpData;
-			// Returns OK even when the header could not be read, so callers cannot tell from the
-			// result.
-			DeserializeObject(typeof(Data), out tmpData, p_Buffer, 0);
+			// A header that cannot be read leaves the message as it was and gives an error.
+			if (DeserializeObject(typeof(Data), out tmpData, p_Buffer, 0) != MESSAGE_RESULT.OK)
+			{
+				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+			}
 			m_MessageHeader = (Data)tmpData;
 
 			return MESSAGE_RESULT.OK;

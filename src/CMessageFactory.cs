@@ -16,14 +16,22 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		{
 			// Only the header is read first, to learn the type and pick the right concrete class.
 			CMessage Prototype = new CMessage();
-			Prototype.Deserialize(p_Buffer);
+			if (Prototype.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+			{
+				p_Message = null;
+				return MESSAGE_FACTORY_RESULT.ERR_GENERAL;
+			}
 		
 			MESSAGE_FACTORY_RESULT status = CreateMessageObject(Prototype.GetMessageType(), out p_Message);
 
 			if (status == MESSAGE_FACTORY_RESULT.OK)
 			{
 				// The concrete message then reads the whole buffer again from the start.
-				p_Message.Deserialize(p_Buffer);
+				if (p_Message.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+				{
+					p_Message = null;
+					return MESSAGE_FACTORY_RESULT.ERR_GENERAL;
+				}
 			}
 
 			return status;

@@ -39,7 +39,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
 			// RecvQueue
 			m_ReceivedMessages = new Queue<CMessage>();
-			// Counts queued messages; at most 1000 may wait, and a further Release throws.
+			// Counts queued messages; at most 1000 may wait, PutMessage drops any further one.
 			m_ReceivedMessagesSemaphore = new Semaphore(0, 1000); // per-channel queue size
 
 			return COMMUNICATION_RESULT.OK;
@@ -91,9 +91,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
 				}
 				else
 				{
-					// A timeout of 0 never expires; -1 ends after the first step because
-					// tmpTimeout falls below zero.
-					if (m_Timeout != 0) // 0 - indefinitely try to receive a message
+					// A timeout of 0 or -1 never expires.
+					if (m_Timeout > 0) // 0, -1 - indefinitely try to receive a message
 					{
 						// Example: timeout 10 gives five 2 ms waits before ERR_RECV_TIMEOUT, apart
 						// from time spent in ReceiveMessage.
@@ -176,9 +175,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
 			}
 	
 			// The queue is locked because receivers dequeue from other threads; the semaphore is
-			// released only after the enqueue so a woken reader always finds an item.
+			// released only after the enqueue so a woken reader always finds an item. A message
+			// beyond the 1000 that may wait is dropped.
 			lock (m_ReceivedMessages)
 			{
+				if (m_ReceivedMessages.Count >= 1000)
+				{
+					return COMMUNICATION_RESULT.ERR_RECV_QUEUE_FULL;
+				}
 				m_ReceivedMessages.Enqueue(tmpMessage);
 			}
 

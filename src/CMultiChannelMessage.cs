@@ -40,9 +40,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
 			m_Data.m_PayloadOffset = p_Message.GetPayloadOffset();
 
 			IDynamicBuffer tmp = p_Message.GetPayload();
-			// Allocates payloadSize bytes but copies the whole source buffer, so the source buffer
-			// must not be larger than payloadSize.
-			m_Payload.AllocateBuffer(m_Data.payloadSize);
+			// Copies the whole source buffer, which may hold more than payloadSize bytes.
+			m_Payload.AllocateBuffer(tmp.GetSize());
 			Array.Copy(tmp.GetBuffer(), m_Payload.GetBuffer(), tmp.GetSize());
 		}
 
@@ -119,10 +118,16 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		{
 			// parses the header into the header
 			int bufferPosition = base.GetSizeSerialized();
-			base.Deserialize(p_Buffer);
+			if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
+			{
+				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+			}
 
 			object tmpData;
-			DeserializeObject(typeof(SData), out tmpData, p_Buffer, bufferPosition);
+			if (DeserializeObject(typeof(SData), out tmpData, p_Buffer, bufferPosition) != MESSAGE_RESULT.OK)
+			{
+				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
+			}
 			m_Data = (SData)tmpData;
 
 			bufferPosition += Marshal.SizeOf(m_Data);

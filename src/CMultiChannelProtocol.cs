@@ -109,13 +109,13 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             //SERIALIZE THE MESSAGE INTO THE PAYLOAD BUFFER
             if(p_Message.Serialize(tmpPayload) != 0) {                
                 m_SendMutex.ReleaseMutex();
-                return PROTOCOL_RESULT.OK;
+                return PROTOCOL_RESULT.ERR_SEND_FAIL;
             }
 
             // Example: 6000 serialized bytes with a 2480 byte payload go out as segments at
             // offsets 0, 2480 and 4960 of sizes 2480, 2480 and 1040.
             while(tmpOffset < tmpTotalMessageSize) {
-                if(p_Timeout != 0) {
+                if(p_Timeout > 0) {
                     TimeSpan tmpElapsedTime = System.DateTime.Now - tmpStartTime;
                     if(tmpElapsedTime.TotalMilliseconds >= p_Timeout) {
                         m_SendMutex.ReleaseMutex();
@@ -172,7 +172,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             DateTime tmpStartTime = System.DateTime.Now;
 
             while(!tmpMessageReceived) {
-                if(p_Timeout != 0) {
+                if(p_Timeout > 0) {
                 TimeSpan tmpElapsedTime = System.DateTime.Now - tmpStartTime;
                     if(tmpElapsedTime.TotalMilliseconds >= p_Timeout) {
                         m_ReceiveMutex.ReleaseMutex();
@@ -208,7 +208,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                         m_ReceiveMessageSize = tmpMultiMessage.GetMessageSize();
                         m_ReceiveOffset = 0;
 
-                        if(m_ReceiveMessageSize <= GetMTU() && m_Buffer.GetSize() < m_ReceiveMessageSize) {
+                        if(m_Buffer.GetSize() < m_ReceiveMessageSize) {
                             m_Buffer.AllocateBuffer(m_ReceiveMessageSize);
                         }
 
@@ -231,7 +231,8 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                     } else {
                         m_StartMessageReceived = false;
                     }
-                } while(m_ReceiveMessageSize != (tmpMultiChannelMessage.GetPayloadOffset() + tmpMultiChannelMessage.GetPayloadSize()) ||
+                } while(m_ReceiveMessageSize != m_ReceiveOffset ||
+                        m_ReceiveMessageSize != (tmpMultiChannelMessage.GetPayloadOffset() + tmpMultiChannelMessage.GetPayloadSize()) ||
                         m_ReceiveChannelId != tmpMultiChannelMessage.GetChannelId() ||
                         m_StartMessageReceived == false);
 

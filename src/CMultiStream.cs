@@ -55,7 +55,9 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         }
 
         public override void Sync() {
-            m_ReceiveBuffer.Clear();
+            lock(m_ReceiveBuffer) {
+                m_ReceiveBuffer.Clear();
+            }
         }
 
         public override int GetCount() {
@@ -215,6 +217,8 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                     m_IsResetted = value;
                     if(m_IsResetted) {
                         m_ResetEvent.Set();
+                    } else {
+                        m_ResetEvent.Reset();
                     }
                 }
             }

@@ -70,8 +70,10 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
             m_Running = true;
             m_ClosedEvent.Reset();
-            foreach (CMultiStream tmpStream in m_Streams.Values) {
-                tmpStream.IsClosed = false;
+            lock(m_Streams) {
+                foreach (CMultiStream tmpStream in m_Streams.Values) {
+                    tmpStream.IsClosed = false;
+                }
             }  
                        
             m_ReceiveThread = new Thread(Receive);
@@ -143,11 +145,13 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                                 case 1: // NORMAL SEQUENCE. PROCESS MESSAGE.
                                     m_RemoteSequenzeNumber++;
                                     CMultiStream tmpStream;
-                                    if(m_Streams.TryGetValue(m_ReceiveMessage.StreamID, out tmpStream)) {
-                                        tmpStream.StoreReceivedData(tmpPayload);
-                                        SendControlMessage(1);
-                                    } else {
-                                        SendControlMessage(2);
+                                    lock(m_Streams) {
+                                        if(m_Streams.TryGetValue(m_ReceiveMessage.StreamID, out tmpStream)) {
+                                            tmpStream.StoreReceivedData(tmpPayload);
+                                            SendControlMessage(1);
+                                        } else {
+                                            SendControlMessage(2);
+                                        }
                                     }                                    
                                     break;
                                 // Any other gap means frames were lost; the peer is asked to
@@ -223,8 +227,10 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                 } catch(TimeoutException) {
                     continue;
                 } catch(CStreamResetException) {
-                    foreach(CMultiStream tmpStream in m_Streams.Values) {
-                        tmpStream.IsResetted = true;
+                    lock(m_Streams) {
+                        foreach(CMultiStream tmpStream in m_Streams.Values) {
+                            tmpStream.IsResetted = true;
+                        }
                     }
                 } catch(System.Threading.ThreadAbortException) {
                     Close();
@@ -237,8 +243,10 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         }
 
         private void Close() {
-            foreach(CMultiStream tmpStream in m_Streams.Values) {
-                tmpStream.IsClosed = true;
+            lock(m_Streams) {
+                foreach(CMultiStream tmpStream in m_Streams.Values) {
+                    tmpStream.IsClosed = true;
+                }
             }
 
             m_IsConnected = false;	

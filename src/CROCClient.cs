@@ -292,6 +292,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                             // Entry count precedes the entries; 0 leaves an empty list and still
                             // counts as success.
                             this.m_BaseStream.Get(out num);
+                            this.m_RegisteredROCObjects.Clear();
                             for (ushort i = 0; i < num; i = (ushort) (i + 1))
                             {
                                 CROCNameObject item = new CROCNameObject();
@@ -462,6 +463,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public bool TryConnect()
         {
+            this.m_ErrorCount = 0;
             try
             {
                 this.SyncCommunication();

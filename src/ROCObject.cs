@@ -141,7 +141,21 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         public override int GetHashCode()
         {
-            return ObjectName.GetBuffer().GetHashCode() + ObjectVersion.GetBuffer().GetHashCode() + ProtocolVersion.GetBuffer().GetHashCode();
+            return HashByteArray(ObjectName.GetBuffer()) + HashByteArray(ObjectVersion.GetBuffer()) + HashByteArray(ProtocolVersion.GetBuffer());
+        }
+
+        /// <summary>
+        /// Hashes the bytes themselves, so arrays that CompareByteArray finds equal hash alike.
+        /// </summary>
+        private static int HashByteArray(byte[] p_Array)
+        {
+            int l_Hash = 17;
+            foreach(byte l_Byte in p_Array)
+            {
+                l_Hash = l_Hash * 31 + l_Byte;
+            }
+
+            return l_Hash;
         }
 
         private static bool CompareByteArray(byte[] p_Array1, byte[] p_Array2)

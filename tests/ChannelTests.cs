@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Stubs;
 using VELRORA.DEVICE_FRAMEWORK;
 using Xunit;
@@ -71,19 +73,28 @@ public class ChannelTests
         l_Crc.Create();
         CFrameworkMessageData l_Data = new CFrameworkMessageData();
         l_Data.Create(l_Crc);
-        l_Data.GetDataBuffer().AllocateBuffer(1000);
-        byte[] l_Payload = Enumerable.Range(0, 1000).Select(i => (byte)(i * 3)).ToArray();
+        l_Data.GetDataBuffer().AllocateBuffer(3000);
+        byte[] l_Payload = Enumerable.Range(0, 3000).Select(i => (byte)(i * 3)).ToArray();
         l_Payload.CopyTo(l_Data.GetDataBuffer().GetBuffer(), 0);
-        l_Data.SetValidData(1000);
+        l_Data.SetValidData(3000);
         CFrameworkMessageCommand l_Command = new CFrameworkMessageCommand();
         l_Command.Create((ushort)FRAMEWORK_TYPE.REQUEST, l_Crc);
         l_Command.SetCommand((ushort)FRAMEWORK_REQUEST.PING);
 
+        CMultiChannelMessage l_Segment = new CMultiChannelMessage();
+        l_Data.Serialize(l_Segment.GetPayload());
+        foreach (int l_Offset in new[] { 0, l_Data.GetSizeSerialized() - 100 })
+        {
+            l_Segment.Create(1, l_Offset, 100);
+            Assert.Equal(COMMUNICATION_RESULT.OK, l_Link1.SendMessage((CMessage)l_Segment.Clone()));
+        }
+        Assert.NotEqual(COMMUNICATION_RESULT.OK, l_Send1.SendMessage(new CFrameworkMessageCommand()));
         Assert.Equal(COMMUNICATION_RESULT.OK, l_Send1.SendMessage(l_Data));
-        Assert.Equal(COMMUNICATION_RESULT.OK, l_Send2.SendMessage(l_Command));
+        Assert.Equal(COMMUNICATION_RESULT.OK, l_Send2.SendMessage((CMessage)l_Command.Clone()));
         CMessage l_Received;
         Assert.Equal(COMMUNICATION_RESULT.OK, l_Receive2.RecvMessage(out l_Received));
         Assert.Equal((ushort)FRAMEWORK_REQUEST.PING, ((CFrameworkMessageCommand)l_Received).GetCommand());
+        Assert.Equal(CRC32MESSAGE_RESULT.OK, ((CFrameworkMessageCommand)l_Received).Verify(l_Crc));
         Assert.Equal(COMMUNICATION_RESULT.OK, l_Receive1.RecvMessage(out l_Received));
         CFrameworkMessageData l_ReceivedData = (CFrameworkMessageData)l_Received;
         Assert.Equal(CRC32MESSAGE_RESULT.OK, l_ReceivedData.Verify(l_Crc));
@@ -96,5 +107,25 @@ public class ChannelTests
         Assert.Null(l_Channel);
         Assert.Equal(PROTOCOL_RESULT.OK, l_Sender.ReleaseCommunicationChannel(1));
         Assert.Equal(PROTOCOL_RESULT.OK, l_Sender.AcquireCommunicationChannel(1, out l_Channel));
+
+        for (int i = 0; i < 1001; i++)
+        {
+            Assert.Equal(COMMUNICATION_RESULT.OK, l_Send2.SendMessage(l_Command));
+        }
+        Assert.Equal(COMMUNICATION_RESULT.OK, AcquireChannel(l_Sender, 3).SendMessage(l_Command));
+        ICommunicationChannel l_Receive3 = AcquireChannel(l_Receiver, 3);
+        Assert.Equal(COMMUNICATION_RESULT.OK, l_Receive3.RecvMessage(out l_Received));
+
+        ICommunicationChannel l_Send4 = AcquireChannel(l_Sender, 4), l_Receive4 = AcquireChannel(l_Receiver, 4);
+        l_Send4.SetTimeout(-1);
+        l_Receive4.SetTimeout(-1);
+        Task<COMMUNICATION_RESULT> l_Waiting = Task.Run(() => { CMessage l_Message; return l_Receive4.RecvMessage(out l_Message); });
+        Thread.Sleep(300);
+        Assert.Equal(COMMUNICATION_RESULT.OK, l_Send4.SendMessage(l_Command));
+        Assert.True(l_Waiting.Wait(5000));
+        Assert.Equal(COMMUNICATION_RESULT.OK, l_Waiting.Result);
+
+        CFrameworkMessageFactory l_Factory = new CFrameworkMessageFactory();
+        Assert.Equal(MESSAGE_FACTORY_RESULT.ERR_GENERAL, l_Factory.CreateMessage(out l_Received, new CDynamicHeapBuffer(new byte[] { 2, 0, 10, 0, 0, 0 })));
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using VELRORA.DEVICE_FRAMEWORK;
@@ -45,6 +46,9 @@ public class DeviceTests : DeviceTestBase
         CUDFUROCClient l_UDFU = new CUDFUROCClient();
         l_UDFU.Create();
         Assert.Throws<CROCException>(() => l_Device.Interface.ROCFrameworkClient.RegisterObject(l_UDFU));
+        CUDFUROCClient l_SameUDFU = new CUDFUROCClient();
+        l_SameUDFU.Create();
+        Assert.Contains(l_SameUDFU, new HashSet<CROCObject> { l_UDFU });
 
         Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Device.Interface.HardwareHandle.Open());
         IFrameworkIdentification l_Identification = l_Device.Interface.FrameworkIdentification;

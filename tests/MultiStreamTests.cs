@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Usb.Win32;
 using VELRORA.DEVICE_FRAMEWORK;
 using Xunit;
@@ -59,6 +61,13 @@ public class MultiStreamTests
             l_HostStream.Flush();
             byte[] l_Again = new byte[10];
             l_DeviceStream.Get(l_Again, 10);
+            Assert.Equal(l_Sent.Take(10), l_Again);
+
+            CMultiStream l_Reset = (CMultiStream)l_DeviceStream;
+            l_Reset.IsResetted = true;
+            Assert.Throws<CStreamResetException>(() => l_Reset.Get(l_Again, 10));
+            Task.Run(() => { Thread.Sleep(200); l_Reset.StoreReceivedData(l_Sent.Take(10).ToArray()); });
+            l_Reset.Get(l_Again, 10);
             Assert.Equal(l_Sent.Take(10), l_Again);
             l_NewHost.Close();
             l_Device.Close();
