@@ -106,7 +106,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             if(( false == p_DD1.IsValid) || (false == p_DD2.IsValid))
             {
-                return false;
+                return true;
             }
 
             return 0 != String.Compare( p_DD1.ToString(), p_DD2.ToString());

@@ -101,7 +101,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             get
             {
                 List<IFrameworkDevice> l_List = new List<IFrameworkDevice>();
-                lock (m_Devices)
+                lock (m_SyncRoot)
                 {
                     foreach (CFrameworkDevice l_Device in m_Devices)
                     {
@@ -200,7 +200,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     {
                         return;
                     }
-                    l_Device.Enumerate();
+                    if (l_Device.Enumerate() != FRAMEWORK_DEVICE_RESULT.OK)
+                    {
+                        return;
+                    }
                     m_Devices.Add(l_Device);
                     l_AddEvent = ADD_EVENT.ADD;
                     l_FrameworkDevice = l_Device;

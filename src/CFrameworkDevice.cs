@@ -149,8 +149,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 return false;
             }
-            // Ordinal comparison from string.Compare is culture-sensitive, and case matters.
-            return (string.Compare(p_Device1.UniqueID, p_Device2.UniqueID) == 0);
+            // Ordinal comparison, so case and every character matter, as in GetHashCode.
+            return (string.CompareOrdinal(p_Device1.UniqueID, p_Device2.UniqueID) == 0);
         }
 
         public static bool operator !=(CFrameworkDevice p_Device1, CFrameworkDevice p_Device2)

@@ -111,6 +111,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 // On timeout the write is not cancelled and may still finish later.
                 if (writeResult.AsyncWaitHandle.WaitOne(SendTimeoutMs))
                 {
+                    WriteDataStream.EndWrite(writeResult);
                     // Flush the output stream in order to clear the output buffers for the next write
                     Flush(WriteDataStream);
                 }
@@ -176,6 +177,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 throw new TimeoutException();
             }
+            if (ReadDataStream.EndRead(readResult) != p_NumBytes)
+            {
+                throw new IOException("HID report shorter than expected");
+            }
         }
 
         Dictionary<int, CUSBHIDReportDescriptor> m_HIDReportDescriptors = new Dictionary<int, CUSBHIDReportDescriptor>();
@@ -184,13 +189,16 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public void AddReportDescriptor(CUSBHIDReportDescriptor p_Descriptor)
         {
-            if (!m_HIDReportDescriptors.ContainsKey(p_Descriptor.ReportId))
+            lock (m_HIDReportDescriptors)
             {
-                m_HIDReportDescriptors.Add(p_Descriptor.ReportId, p_Descriptor);
-            }
-            else
-            {
-                m_HIDReportDescriptors[p_Descriptor.ReportId] = p_Descriptor;
+                if (!m_HIDReportDescriptors.ContainsKey(p_Descriptor.ReportId))
+                {
+                    m_HIDReportDescriptors.Add(p_Descriptor.ReportId, p_Descriptor);
+                }
+                else
+                {
+                    m_HIDReportDescriptors[p_Descriptor.ReportId] = p_Descriptor;
+                }
             }
         }
 

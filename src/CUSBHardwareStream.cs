@@ -48,9 +48,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             lock (m_RootSync)
             {
-                // Close is skipped when the device is not fully open, so an unbalanced Close does
+                // Close is skipped when the device is not open, so an unbalanced Close does
                 // nothing.
-                if (IsOpen)
+                if ((m_HIDDevice != null) && (m_HIDDevice.ConnectionState == DEVICE_CONNECTION_STATE.OPEN))
                 {
                     m_HIDDevice.Close();
                 }
@@ -199,6 +199,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         public override void Sync()
         {
             // Resets the read state so a half-consumed report is not reused after draining.
+            m_ReceiveBuffer          = null;
             m_ReceiveBufferByteCount = 0;
             m_ReceiveBufferReadPos   = 0;
 
@@ -219,8 +220,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
             }
             catch (TimeoutException)
             {
-                // The original timeout is restored only on timeout; any other exception leaves it
-                // at 1 ms.
+            }
+            finally
+            {
+                // The original timeout is restored also when another exception ends the drain.
                 InputTimeout    = l_InputTimeout;
             }
         }

@@ -98,7 +98,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 				m_MonitoringThread.Abort();
 			}
 			
-			if(m_StatusThread != null)
+			if(m_StatusThread != null && m_StatusThread.IsAlive)
 			m_StatusThread.Join(2000);
 			
 			// Short pause before the watchdog is stopped, giving threads that saw m_RunningFlag
@@ -113,27 +113,31 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 				m_USBConnectDeviceWatchdogThread.Abort();
 			}
 			
-			// Runs without m_SyncRoot; any errors here, as everywhere in Stop, are swallowed.
-			foreach(CUSB_DEVICE_INFO_STRUCT usbDeviceInfoStruct in m_USBDeviceInfoStructs.Values)
-			{				
-				if(usbDeviceInfoStruct.Device != null)
-				{
-					usbDeviceInfoStruct.Device.Close();
-					usbDeviceInfoStruct.Device.Dispose();
+			// Runs under m_SyncRoot, so no status thread removes a device meanwhile; any errors
+			// here, as everywhere in Stop, are swallowed.
+			lock(m_SyncRoot)
+			{
+				foreach(CUSB_DEVICE_INFO_STRUCT usbDeviceInfoStruct in m_USBDeviceInfoStructs.Values)
+				{				
+					if(usbDeviceInfoStruct.Device != null)
+					{
+						usbDeviceInfoStruct.Device.Close();
+						usbDeviceInfoStruct.Device.Dispose();
+					}
 				}
-			}
-			
-			foreach(CUSB_DEVICE_INFO_STRUCT usbDeviceInfoStruct in m_DiscardedUSBDeviceInfoStructs.Values)
-			{				
-				if(usbDeviceInfoStruct.Device != null)
-				{
-					usbDeviceInfoStruct.Device.Close();
-					usbDeviceInfoStruct.Device.Dispose();
+				
+				foreach(CUSB_DEVICE_INFO_STRUCT usbDeviceInfoStruct in m_DiscardedUSBDeviceInfoStructs.Values)
+				{				
+					if(usbDeviceInfoStruct.Device != null)
+					{
+						usbDeviceInfoStruct.Device.Close();
+						usbDeviceInfoStruct.Device.Dispose();
+					}
 				}
+				
+				m_USBDeviceInfoStructs.Clear();
+				m_DiscardedUSBDeviceInfoStructs.Clear();
 			}
-			
-			m_USBDeviceInfoStructs.Clear();
-			m_DiscardedUSBDeviceInfoStructs.Clear();
 		}
 		catch
 		{
@@ -308,7 +312,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 			String pattern = ".*?(?:[a-z][a-z0-9_]*).*?((?:[a-z][a-z0-9_]*)).*?((?:[a-z][a-z0-9_]*))";
 			Regex reg=new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline );
 			
-			Match m = reg.Match(devicePath);
+			Match m = reg.Match(devicePath.ToLowerInvariant());
 			if(m.Success)
 			{
 				String v = m.Groups[1].ToString();
@@ -320,13 +324,11 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 					{
 						p = p.Replace("pid_", "");
 						
-						// Non-hex text or a value above 0xFFFF throws here and ends the whole
-						// filter pass, which the monitoring loop then swallows, so no path is kept
-						// that round.
-						UInt16 vendorId = UInt16.Parse(v, System.Globalization.NumberStyles.HexNumber);
-						UInt16 productId = UInt16.Parse(p, System.Globalization.NumberStyles.HexNumber);
-
-						if(IsCompatibleUSBId(new CUSBID(vendorId, productId)))
+						// Non-hex text or a value above 0xFFFF drops only this path.
+						UInt16 vendorId, productId;
+						if(UInt16.TryParse(v, System.Globalization.NumberStyles.HexNumber, null, out vendorId)
+							&& UInt16.TryParse(p, System.Globalization.NumberStyles.HexNumber, null, out productId)
+							&& IsCompatibleUSBId(new CUSBID(vendorId, productId)))
 							newDevicePaths.Add(devicePath);
 					}
 				}
@@ -369,7 +371,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 			while(m_RunningFlag)
 			{
 				// Copy pointer to make sure not to cause any lockings
-				List<String> newUsbDeviceList = new List<String>(Win32Hid.DevicePaths);
+				List<String> newUsbDeviceList = new List<String>(Win32Hid.DevicePaths ?? new String[0]);
 				
 				// Filter device paths to be sure to get device paths not to cause problems with Usb.dll
 				newUsbDeviceList = FilterDevicePaths(newUsbDeviceList);
@@ -405,6 +407,10 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 											
 											AddUSBDeviceInfo(usbDeviceInfo);											
 											StartUSBConnectDeviceThread(usbDeviceInfo);
+										}
+										else
+										{
+											usbDevice.Dispose();
 										}
 									}
 									catch(ThreadAbortException tae)
@@ -527,10 +533,10 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 				// Copy Values in order to get a copy of the current list instead of just by reference
 				// If not copied by content there could be problems with loop exceptions when by changing during
 				// a loop is iterated.
-				lock(m_USBDeviceInfoStructs)
+				lock(m_SyncRoot)
 				{
-					// The lock here is the dictionary itself, not m_SyncRoot, so writers that hold
-					// only m_SyncRoot are not kept out during this copy.
+					// The same lock as the writers, so the dictionary does not change during this
+					// copy.
 					usbDeviceInfoStructs = new List<CUSB_DEVICE_INFO_STRUCT>(m_USBDeviceInfoStructs.Values);
 				}
 				

@@ -25,7 +25,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         internal static extern Boolean ReadFile(SafeFileHandle hFile, nint lpBuffer, Int32 nNumberOfBytesToRead, ref Int32 lpNumberOfBytesRead, nint lpOverlapped);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        internal static extern Boolean WriteFile(SafeFileHandle hFile, Byte[] lpBuffer, Int32 nNumberOfBytesToWrite, ref Int32 lpNumberOfBytesWritten, nint lpOverlapped);
+        internal static extern Boolean WriteFile(SafeFileHandle hFile, nint lpBuffer, Int32 nNumberOfBytesToWrite, ref Int32 lpNumberOfBytesWritten, nint lpOverlapped);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern Int32 WaitForMultipleObjects(Int32 nCount, nint[] lpHandles, Boolean bWaitAll, UInt32 dwMilliseconds);

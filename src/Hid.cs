@@ -395,7 +395,16 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     //if nothing in the buffer the ReadFile() will return immediatly but will not block.
 
                     Boolean p_ReadFileRet= FileIO.ReadFile(p_ReadHandle, p_BufferPtr, p_ReadBuffer.Length, ref p_NumberOfBytesTransferred, p_PointerToDataBuffer);
-                    FileIO.GetLastError();
+                    // 997 is ERROR_IO_PENDING; any other error means the read failed at once and no
+                    // completion event will come.
+                    if (p_ReadFileRet == false && Marshal.GetLastWin32Error() != 997)
+                    {
+                        if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
+                        {
+                            p_ReadHandle.Close();
+                        }
+                        return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;
+                    }
                     if (p_ReadFileRet == false)
                     {
                         //if nothing in buffer
@@ -410,6 +419,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
                             case 0x00000000:
                                 //if interrupt transfer has canceled
                                 FileIO.CancelIo(p_ReadHandle);
+                                // Waits until the cancelled read has completed, before finally
+                                // frees the memory the driver writes to.
+                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                 // On cancel the handle is closed, so the caller needs a new handle
                                 // before reading again.
                                 if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
@@ -436,11 +448,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
                             case 0x00000102:
                                 //if timeout occurred
                                 FileIO.CancelIo(p_ReadHandle);
+                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                 return HID_RESULT.HID_ERR_CONNECTION_TIMEOUT;                               
 
                             default:
                                 //In the case something went wrong the User should be informed about that something wrong happens.
                                 FileIO.CancelIo(p_ReadHandle);
+                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                 if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
                                 {
                                     p_ReadHandle.Close();
@@ -565,7 +579,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             internal override HID_RESULT Write(SafeFileHandle p_WriteHandle, byte[] p_WriteBuffer, Int32 p_Timeout) 
             {
                 CDebug.Enter();
-                nint p_EventHandle;
+                nint p_EventHandle = IntPtr.Zero;
                 NativeOverlapped p_HidOverlapped = new NativeOverlapped();
                 nint p_BufferPtr = IntPtr.Zero;
                 nint p_PointerToDataBuffer = IntPtr.Zero;
@@ -579,14 +593,17 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     p_HidOverlapped.OffsetHigh= 0;
                     p_HidOverlapped.EventHandle = p_EventHandle;
                     
+                    // The driver reads the report from this unmanaged buffer, which stays in place
+                    // while the write is pending.
                     p_BufferPtr = Marshal.AllocHGlobal(p_WriteBuffer.Length);
+                    Marshal.Copy(p_WriteBuffer, 0, p_BufferPtr, p_WriteBuffer.Length);
                     p_PointerToDataBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(p_HidOverlapped));
                     Marshal.StructureToPtr(p_HidOverlapped, p_PointerToDataBuffer, false);
                     p_NumberOfBytesTransferred = 0;
                   
                     //try to write the HID output report, WriteFile is an asynchrone call. result will be reported in the overlapped parameter.
 
-                    Boolean p_WriteFileRet = FileIO.WriteFile(p_WriteHandle, p_WriteBuffer, p_WriteBuffer.Length, ref p_NumberOfBytesTransferred, p_PointerToDataBuffer);
+                    Boolean p_WriteFileRet = FileIO.WriteFile(p_WriteHandle, p_BufferPtr, p_WriteBuffer.Length, ref p_NumberOfBytesTransferred, p_PointerToDataBuffer);
                     // Error 1167 is checked before the WriteFile result, so an unplugged device
                     // fails at once instead of waiting out the full timeout.
                     if (FileIO.GetLastError() == 1167) {
@@ -599,15 +616,15 @@ namespace VELRORA.DEVICE_FRAMEWORK
                         //if write is pending
                         //WriteFile request is pending. Wait for completion
                         Int32 p_Result = FileIO.WaitForMultipleObjects(2,m_Events, false, (UInt32)p_Timeout);
-                        // The completion event is closed right after the wait. m_Events[1] keeps
-                        // the closed handle value until the next write replaces it.
-                        FileIO.CloseHandle(p_EventHandle);
                         switch (p_Result) {
                             
                             case 0x00000000:
                                 //if interrupt transfer has closed
                                 if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                     FileIO.CancelIo(p_WriteHandle);
+                                    // Waits until the cancelled write has completed, before finally
+                                    // frees the memory the driver reads from.
+                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                     p_WriteHandle.Close();
                                 }
                                 return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;
@@ -629,6 +646,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                                 //if timeout occurred
                                 if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                     FileIO.CancelIo(p_WriteHandle);
+                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                     return HID_RESULT.HID_ERR_CONNECTION_TIMEOUT;
                                 }
                                 else {
@@ -639,6 +657,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                                 //In the case something went wrong the User should be informed about that something wrong happens.
                                 if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                     FileIO.CancelIo(p_WriteHandle);
+                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
                                     p_WriteHandle.Close();
                                 }
                                 return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;                               
@@ -662,6 +681,11 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     if (p_PointerToDataBuffer != IntPtr.Zero)
                     {
                         Marshal.FreeHGlobal(p_PointerToDataBuffer);
+                    }
+                    // The per-write event is closed on every path.
+                    if (p_EventHandle != IntPtr.Zero)
+                    {
+                        FileIO.CloseHandle(p_EventHandle);
                     }
                     CDebug.Leave();
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Usb.Win32;
 using VELRORA.DEVICE_FRAMEWORK;
 using Xunit;
 
@@ -35,6 +36,29 @@ public class DeviceTests : DeviceTestBase
         Assert.Equal(DEVICE_MANAGER_RESULT.OK, m_DeviceManager.Eject((CFrameworkDevice)l_DeviceA));
         Assert.Empty(m_DeviceManager.Devices);
         Assert.Contains(l_DeviceA, m_Removed);
+    }
+
+    [Fact]
+    public void PathsAreMatchedIgnoringCaseAndStopClosesDevices()
+    {
+        string l_Upper = @"\\?\HID#VID_1234&PID_0010#UPPER#{4D1E55B2-F16F-11CF-88CB-001111000030}";
+        string l_NonHex = @"\\?\hid#vid_12zz&pid_0010#nonhex#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+        CUSBInterfaceManagerEx l_Manager = new CUSBInterfaceManagerEx();
+        l_Manager.InsertUsbId(VENDOR_ID, PRODUCT_ID);
+        l_Manager.Create(false);
+        Win32Hid.Plug(l_NonHex, VENDOR_ID, PRODUCT_ID);
+        Win32Hid.Plug(l_Upper, VENDOR_ID, PRODUCT_ID);
+        try
+        {
+            WaitFor(() => l_Manager.Interfaces.Count == 1 ? l_Manager : null);
+            l_Manager.Stop();
+            Assert.Empty(l_Manager.Interfaces);
+        }
+        finally
+        {
+            Win32Hid.Unplug(l_Upper);
+            Win32Hid.Unplug(l_NonHex);
+        }
     }
 
     [Fact]

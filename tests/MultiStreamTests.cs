@@ -1,6 +1,8 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Hid.Win32;
 using Usb.Win32;
 using VELRORA.DEVICE_FRAMEWORK;
 using Xunit;
@@ -71,6 +73,50 @@ public class MultiStreamTests
             Assert.Equal(l_Sent.Take(10), l_Again);
             l_NewHost.Close();
             l_Device.Close();
+        }
+        finally
+        {
+            Win32Hid.Unplug(l_HostPath);
+        }
+    }
+
+    [Fact]
+    public void HardwareStreamSyncDropsTheRestOfAReportAndFailuresAreReported()
+    {
+        string l_HostPath = @"\\?\hid#vid_1234&pid_0001#hardware#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+        string l_DevicePath = Win32Hid.Plug(l_HostPath, 0x1234, 0x0001);
+        try
+        {
+            CUSBHardwareStream l_Host = new CUSBHardwareStream(), l_Device = new CUSBHardwareStream();
+            l_Host.Create(OpenDevice(l_HostPath), 0);
+            l_Device.Create(OpenDevice(l_DevicePath), 0);
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Host.Open());
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Device.Open());
+            l_Host.InputTimeout = 500;
+            byte[] l_Sent = Enumerable.Range(1, 10).Select(i => (byte)i).ToArray();
+            byte[] l_Received = new byte[4];
+            l_Device.Put(l_Sent, 10);
+            l_Device.Flush();
+            l_Host.Get(l_Received, 4);
+            l_Host.Sync();
+            l_Host.Close();
+            Assert.Equal(HARDWARE_STREAM_RESULT.OK, l_Host.Open());
+            l_Device.Put(l_Sent, 3);
+            l_Device.Flush();
+            l_Host.Get(l_Received, 3);
+            Assert.Equal(l_Sent.Take(3), l_Received.Take(3));
+
+            l_Device.Close();
+            Win32Device l_Raw = new Win32Device(l_DevicePath);
+            l_Raw.Open();
+            l_Raw.WriteDataStream.Write(new byte[] { 2, 1, 5 }, 0, 3);
+            Assert.Throws<IOException>(() => l_Host.Get(l_Received, 1));
+
+            Win32Hid.Unplug(l_HostPath);
+            l_Host.Put(l_Sent, 3);
+            Assert.Throws<IOException>(() => l_Host.Flush());
+            Assert.Throws<IOException>(() => l_Host.Sync());
+            Assert.Equal(500, l_Host.InputTimeout);
         }
         finally
         {
