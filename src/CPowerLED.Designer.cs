@@ -6,6 +6,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                m_Timer.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

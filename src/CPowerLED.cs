@@ -37,8 +37,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
                 m_Timer.Stop();
                 // Restarting with the current LED's time keeps the next switch from inheriting a
-                // partly elapsed interval.
-                m_Timer.Interval = m_LEDTimeMs[(int)m_CurrentLed];
+                // partly elapsed interval. An LED with time 0 is left after 1 ms, as the timer
+                // takes no interval of 0.
+                m_Timer.Interval = Math.Max(1, m_LEDTimeMs[(int)m_CurrentLed]);
                 m_Timer.Enabled = value;
             }
         }
@@ -68,7 +69,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             if (m_SequenceMode)
             {
                 m_Timer.Stop();
-                m_Timer.Interval = m_LEDTimeMs[(int)m_CurrentLed];
+                m_Timer.Interval = Math.Max(1, m_LEDTimeMs[(int)m_CurrentLed]);
                 m_Timer.Enabled = true;
             }
         }

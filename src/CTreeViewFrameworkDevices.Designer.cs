@@ -6,6 +6,11 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         protected override void Dispose(bool disposing)
         {
+            // Unsubscribes from the device manager, which may outlive this control.
+            if (disposing && (m_DeviceManager != null))
+            {
+                CDialogConnect_FormClosed(this, null);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

@@ -251,6 +251,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         /// <summary>
         /// A new delegate for the same method is equal to the subscribed one, so -= removes it.
+        /// Called when the control is disposed.
         /// </summary>
         private void CDialogConnect_FormClosed(object sender, FormClosedEventArgs e)
         {

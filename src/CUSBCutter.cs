@@ -40,8 +40,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
 			
 			p.StartInfo = si;
 			// The switch program is only started; nothing waits for it to exit or reads its exit
-			// code.
+			// code, and the process handle is released at once.
 			p.Start();
+			p.Dispose();
 		}
 	}
 }

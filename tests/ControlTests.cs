@@ -57,6 +57,11 @@ public class PowerLEDTests
             Assert.True(PumpUntil(() => l_Picture.Image == l_Red, 3000));
             Assert.False(PumpUntil(() => l_Picture.Image != l_Red, 600));
             l_Led.SequenceMode = false;
+            l_Led.SetLedTime(POWER_LED._2, 100);
+            l_Led.SetLedTime(POWER_LED._1, 0);
+            l_Led.SequenceMode = true;
+            Assert.True(PumpUntil(() => l_Picture.Image == l_Blue, 3000));
+            l_Led.SequenceMode = false;
             PumpUntil(() => false, 200);
         }
     }
@@ -98,5 +103,9 @@ public class TreeViewTests : DeviceTestBase
             l_StubA.Unplug();
             Assert.True(PowerLEDTests.PumpUntil(() => l_Root.Nodes.Count == 0, 15000));
         }
+        Plug("UID-T3", "1234AG500043", FRAMEWORK_MODE.APPLICATION);
+        WaitForAdded("UID-T3", FRAMEWORK_MODE.APPLICATION);
+        PowerLEDTests.PumpUntil(() => false, 1000);
+        Assert.Contains(m_DeviceManager.Devices, p_Device => p_Device.UniqueID == "UID-T3");
     }
 }
