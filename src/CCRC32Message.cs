@@ -139,10 +139,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		public override MESSAGE_RESULT Deserialize(IDynamicBuffer p_Buffer)
 		{
 			// parses serialized header information
-			if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
-			{
-				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
-			}
+			base.Deserialize(p_Buffer);
 
 			// Convert data and target buffer accordingly
 			object tmpData;

@@ -115,10 +115,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             //
             int l_Offset    = base.GetSizeSerialized();
 
-            if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
-            {
-                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
-            }
+            base.Deserialize(p_Buffer);
 
 
             Object l_SignatureSAM3UID;

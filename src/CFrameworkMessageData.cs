@@ -152,10 +152,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             //
             int l_Offset        = base.GetSizeSerialized();
 
-            if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
-            {
-                return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
-            }
+            base.Deserialize(p_Buffer);
 
             // Deserialize command..
             Object l_ConfigurePorts;

@@ -118,10 +118,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		{
 			// parses the header into the header
 			int bufferPosition = base.GetSizeSerialized();
-			if (base.Deserialize(p_Buffer) != MESSAGE_RESULT.OK)
-			{
-				return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
-			}
+			base.Deserialize(p_Buffer);
 
 			object tmpData;
 			if (DeserializeObject(typeof(SData), out tmpData, p_Buffer, bufferPosition) != MESSAGE_RESULT.OK)
