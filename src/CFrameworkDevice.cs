@@ -1,7 +1,6 @@
 namespace VELRORA.DEVICE_FRAMEWORK
 {
     using System.Text;
-    using System.Threading;
 
     /// <summary>
     /// Device identified by the unique ID string. Equality and hashing use only that ID, so two
@@ -43,50 +42,50 @@ namespace VELRORA.DEVICE_FRAMEWORK
             }
             // Remembers whether the handle was already open, so finally closes it only if
             // Enumerate opened it.
-            bool flag = this.Interface.HardwareHandle.IsOpen;
-            if (!flag && (this.Interface.HardwareHandle.Open() != HARDWARE_STREAM_RESULT.OK))
+            bool l_WasOpen = this.Interface.HardwareHandle.IsOpen;
+            if (!l_WasOpen && (this.Interface.HardwareHandle.Open() != HARDWARE_STREAM_RESULT.OK))
             {
                 return FRAMEWORK_DEVICE_RESULT.ERR_INTERFACE_OPEN_FAILED;
             }
-            CDynamicHeapBuffer p_Buffer = new CDynamicHeapBuffer();
+            CDynamicHeapBuffer l_Buffer = new CDynamicHeapBuffer();
             try
             {
                 this.m_OperatingMode = this.Interface.FrameworkIdentification.GetRunMode();
                 // A missing unique ID aborts, while group, serial and firmware fall back to
                 // defaults.
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.UNIQUE_ID, p_Buffer) != FRAMEWORK_IDENTIFICATION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.UNIQUE_ID, l_Buffer) != FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
                     return FRAMEWORK_DEVICE_RESULT.ERR_GET_UNIQUE_ID_FAIL;
                 }
                 // The whole buffer is decoded, so any padding or terminator bytes from the device
                 // stay in the ID string.
-                this.m_UniqueID = System.Text.Encoding.ASCII.GetString(p_Buffer.GetBuffer());
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.DEVICE_GROUP, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
+                this.m_UniqueID = Encoding.ASCII.GetString(l_Buffer.GetBuffer());
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.DEVICE_GROUP, l_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
-                    this.m_DeviceGroup.Create(p_Buffer.GetBuffer());
+                    this.m_DeviceGroup.Create(l_Buffer.GetBuffer());
                 }
                 else
                 {
                     this.m_DeviceGroup.Create("");
                 }
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.SERIAL, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.SERIAL, l_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
-                    this.m_SerialNumber.Create(p_Buffer.GetBuffer());
+                    this.m_SerialNumber.Create(l_Buffer.GetBuffer());
                 }
                 else
                 {
                     this.m_SerialNumber.Create("");
                 }
-                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.FIRMWARE_VERSION, p_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
+                if (this.Interface.FrameworkIdentification.GetInformation(FRAMEWORK_INFORMATION.FIRMWARE_VERSION, l_Buffer) == FRAMEWORK_IDENTIFICATION_RESULT.OK)
                 {
-                    SVersionNumber p_Result;
-                    uint num;
+                    SVersionNumber l_Version;
+                    uint l_BytesRead;
                     // The version is accepted only if deserializing uses up exactly the returned
                     // bytes. Otherwise the previous firmware version is kept and not reset to
                     // 0.0.0.0.
-                    if ((CStructConverter.Deserialize<SVersionNumber>(out p_Result, p_Buffer.GetBuffer(), 0, out num) == STRUCT_CONVERTER_RESULT.OK) && (num == p_Buffer.GetSize()))
+                    if ((CStructConverter.Deserialize<SVersionNumber>(out l_Version, l_Buffer.GetBuffer(), 0, out l_BytesRead) == STRUCT_CONVERTER_RESULT.OK) && (l_BytesRead == l_Buffer.GetSize()))
                     {
-                        this.m_FirmwareVersion.Create(p_Result);
+                        this.m_FirmwareVersion.Create(l_Version);
                     }
                 }
                 else
@@ -101,7 +100,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             }
             finally
             {
-                if (!flag)
+                if (!l_WasOpen)
                 {
                     this.Interface.HardwareHandle.Close();
                 }
@@ -163,21 +162,21 @@ namespace VELRORA.DEVICE_FRAMEWORK
             CDebug.Enter();
             try
             {
-                FRAMEWORK_DEVICE_RESULT ok;
+                FRAMEWORK_DEVICE_RESULT l_Result;
                 if (this.m_Interface == null)
                 {
-                    ok = FRAMEWORK_DEVICE_RESULT.ERR_NO_INTERFACE_PRESENT;
+                    l_Result = FRAMEWORK_DEVICE_RESULT.ERR_NO_INTERFACE_PRESENT;
                 }
                 else if (this.m_Interface.Reload() != DEVICE_INTERFACE_RESULT.OK)
                 {
-                    ok = FRAMEWORK_DEVICE_RESULT.ERR_INTERFACE_OPEN_FAILED;
+                    l_Result = FRAMEWORK_DEVICE_RESULT.ERR_INTERFACE_OPEN_FAILED;
                 }
                 else
                 {
                     // Reloading the interface invalidates cached identity, so it is read again.
-                    ok = this.Enumerate();
+                    l_Result = this.Enumerate();
                 }
-                return ok;
+                return l_Result;
             }
             finally
             {
@@ -189,14 +188,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             get
             {
-                Monitor.Enter(this.m_SyncRoot);
-                try
+                lock (this.m_SyncRoot)
                 {
                     return this.m_Interface;
-                }
-                finally
-                {
-                    Monitor.Exit(this.m_SyncRoot);
                 }
             }
         }
