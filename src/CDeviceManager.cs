@@ -105,7 +105,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     foreach (CFrameworkDevice l_Device in m_Devices)
                     {
-                        l_List.Add((IFrameworkDevice)l_Device);
+                        l_List.Add(l_Device);
                     }
                 }
                 return l_List;

@@ -139,13 +139,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 // One deadline covers both the ID read and the payload read, so their total wait
                 // stays within RecvTimeoutMs.
-                CTimeoutMonitor timout = new CTimeoutMonitor();
-                timout.Start(RecvTimeoutMs);
+                CTimeoutMonitor timeout = new CTimeoutMonitor();
+                timeout.Start(RecvTimeoutMs);
 
                 byte[] buffer = null;
 
                 // read report ID byte
-                ReadBytes(1, out buffer, timout.GetTimeLeft());
+                ReadBytes(1, out buffer, timeout.GetTimeLeft());
                 p_ReportID = buffer[0];
 
                 // find report descriptor for report ID
@@ -156,7 +156,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 }
 
                 // read report data
-                ReadBytes(descriptor.PayloadSizeBytes, out p_ReportData, timout.GetTimeLeft());
+                ReadBytes(descriptor.PayloadSizeBytes, out p_ReportData, timeout.GetTimeLeft());
 
                 // Flush the input stream in order to clear the input buffers for the next read
                 Flush(ReadDataStream);

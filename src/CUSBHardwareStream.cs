@@ -243,7 +243,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 // Room left in the send buffer: 63 minus the length byte minus bytes already
                 // queued, so at most 62.
-                int l_PutBytes  = (int)m_MaxDataSize - 1 - m_SendBufferWritePos;
+                int l_PutBytes  = m_MaxDataSize - 1 - m_SendBufferWritePos;
                 if (l_PutBytes > p_BufferSize - l_PutByteCount)
                 {
                     l_PutBytes  = p_BufferSize - l_PutByteCount;

@@ -413,7 +413,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 											usbDevice.Dispose();
 										}
 									}
-									catch(ThreadAbortException tae)
+									catch(ThreadAbortException)
 									{									
 										usbDevice.Dispose();
 										return;
@@ -425,7 +425,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 								}
 							}
 						}
-						catch(ThreadAbortException tae)
+						catch(ThreadAbortException)
 						{							
 							return;
 						}
@@ -438,7 +438,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 				Thread.Sleep(500);
 			}
 		}
-		catch(ThreadAbortException tae)
+		catch(ThreadAbortException)
 		{
 		}
 	}
@@ -496,7 +496,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 			RemoveUSBDeviceInfo(p_USBDeviceInfo.Device.DevicePath);
 		}
 		
-		catch(ThreadAbortException tae)
+		catch(ThreadAbortException)
 		{
 			if(p_USBDeviceInfo != null && p_USBDeviceInfo.Device != null)
 			{
@@ -581,7 +581,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 						return;
 					}
 				}
-				catch(ThreadAbortException tae)
+				catch(ThreadAbortException)
 				{
 				}
 				catch
@@ -632,7 +632,7 @@ public class CUSBInterfaceManagerEx : IInterfaceManager
 				
 				Thread.Sleep(250);
 			}
-			catch(ThreadAbortException tea)
+			catch(ThreadAbortException)
 			{
 				break;
 			}
