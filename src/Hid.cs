@@ -134,14 +134,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         internal HIDP_CAPS GetDeviceCapabilities(SafeFileHandle hidHandle)
         {
-            nint p_PointerToPreparsedData = new nint();
+            nint l_PointerToPreparsedData = new nint();
 
             CDebug.Enter();
             try
             {
-                HidD_GetPreparsedData(hidHandle, ref p_PointerToPreparsedData);
+                HidD_GetPreparsedData(hidHandle, ref l_PointerToPreparsedData);
                 FileIO.GetLastError();
-                HidP_GetCaps(p_PointerToPreparsedData, ref Capabilities);
+                HidP_GetCaps(l_PointerToPreparsedData, ref Capabilities);
                 FileIO.GetLastError();
             }
             catch (Exception e)
@@ -153,9 +153,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 // A zero pointer means no preparsed data was allocated, so there is nothing to
                 // free.
-                if (p_PointerToPreparsedData != IntPtr.Zero)
+                if (l_PointerToPreparsedData != IntPtr.Zero)
                 {
-                    HidD_FreePreparsedData(p_PointerToPreparsedData);
+                    HidD_FreePreparsedData(l_PointerToPreparsedData);
                 }
 
                 CDebug.Leave();
@@ -364,40 +364,40 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
             internal override HID_RESULT Read(SafeFileHandle p_ReadHandle, ref byte[] p_ReadBuffer, Int32 p_Timeout)
             {
-                nint p_EventHandle = IntPtr.Zero;
-                NativeOverlapped p_HidOverlapped = new NativeOverlapped();
-                nint p_BufferPtr = IntPtr.Zero;
-                nint p_PointerToDataBuffer = IntPtr.Zero;
-                Int32 p_NumberOfBytesTransferred = 0;
-                Int32 p_Result = 0;
+                nint l_EventHandle = IntPtr.Zero;
+                NativeOverlapped l_HidOverlapped = new NativeOverlapped();
+                nint l_BufferPtr = IntPtr.Zero;
+                nint l_PointerToDataBuffer = IntPtr.Zero;
+                Int32 l_NumberOfBytesTransferred = 0;
+                Int32 l_Result = 0;
 
                 try
                 {
                     // The driver signals this auto-reset event when the overlapped read completes.
                     // It is also stored in slot 1 so the wait below watches it together with the
                     // cancel event.
-                    p_EventHandle = FileIO.CreateEvent(IntPtr.Zero, false, false, "");
-                    m_Events[1]= p_EventHandle;
-                    p_HidOverlapped.OffsetLow = 0;
-                    p_HidOverlapped.OffsetHigh= 0;
-                    p_HidOverlapped.EventHandle = p_EventHandle;
+                    l_EventHandle = FileIO.CreateEvent(IntPtr.Zero, false, false, "");
+                    m_Events[1]= l_EventHandle;
+                    l_HidOverlapped.OffsetLow = 0;
+                    l_HidOverlapped.OffsetHigh= 0;
+                    l_HidOverlapped.EventHandle = l_EventHandle;
                     
                     // The driver writes into this unmanaged buffer. Its contents are copied into
                     // p_ReadBuffer only on success.
-                    p_BufferPtr = Marshal.AllocHGlobal(p_ReadBuffer.Length);
+                    l_BufferPtr = Marshal.AllocHGlobal(p_ReadBuffer.Length);
                     // The OVERLAPPED block is copied into unmanaged memory so its address stays
                     // fixed while the read is pending. GetOverlappedResult must get this same
                     // pointer.
-                    p_PointerToDataBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(p_HidOverlapped));
-                    Marshal.StructureToPtr(p_HidOverlapped, p_PointerToDataBuffer, false);
+                    l_PointerToDataBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(l_HidOverlapped));
+                    Marshal.StructureToPtr(l_HidOverlapped, l_PointerToDataBuffer, false);
                     
                     //try to read the HID input report.
                     //if nothing in the buffer the ReadFile() will return immediatly but will not block.
 
-                    Boolean p_ReadFileRet= FileIO.ReadFile(p_ReadHandle, p_BufferPtr, p_ReadBuffer.Length, ref p_NumberOfBytesTransferred, p_PointerToDataBuffer);
+                    Boolean l_ReadFileRet= FileIO.ReadFile(p_ReadHandle, l_BufferPtr, p_ReadBuffer.Length, ref l_NumberOfBytesTransferred, l_PointerToDataBuffer);
                     // 997 is ERROR_IO_PENDING; any other error means the read failed at once and no
                     // completion event will come.
-                    if (p_ReadFileRet == false && Marshal.GetLastWin32Error() != 997)
+                    if (l_ReadFileRet == false && Marshal.GetLastWin32Error() != 997)
                     {
                         if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
                         {
@@ -405,23 +405,23 @@ namespace VELRORA.DEVICE_FRAMEWORK
                         }
                         return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;
                     }
-                    if (p_ReadFileRet == false)
+                    if (l_ReadFileRet == false)
                     {
                         //if nothing in buffer
                         //ReadFile request is pending. Wait for input
-                        p_Result = FileIO.WaitForMultipleObjects(2,m_Events,false, (UInt32)p_Timeout);
+                        l_Result = FileIO.WaitForMultipleObjects(2,m_Events,false, (UInt32)p_Timeout);
                         // WaitForMultipleObjects returns the lowest signalled index, so 0 (cancel)
                         // wins over 1 (data) when both are set; 0x102 means the wait timed out.
                         // The timeout is cast to UInt32, so -1 becomes 0xFFFFFFFF, the infinite
                         // wait.
-                        switch (p_Result)
+                        switch (l_Result)
                         {
                             case 0x00000000:
                                 //if interrupt transfer has canceled
                                 FileIO.CancelIo(p_ReadHandle);
                                 // Waits until the cancelled read has completed, before finally
                                 // frees the memory the driver writes to.
-                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                FileIO.GetOverlappedResult(p_ReadHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                 // On cancel the handle is closed, so the caller needs a new handle
                                 // before reading again.
                                 if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
@@ -432,7 +432,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
                             case 0x00000001:
                                 //if input was available
-                                if (FileIO.GetOverlappedResult(p_ReadHandle,p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, false) == false)
+                                if (FileIO.GetOverlappedResult(p_ReadHandle,l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, false) == false)
                                 {
                                     FileIO.CancelIo(p_ReadHandle);
                                     if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
@@ -448,13 +448,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
                             case 0x00000102:
                                 //if timeout occurred
                                 FileIO.CancelIo(p_ReadHandle);
-                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                FileIO.GetOverlappedResult(p_ReadHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                 return HID_RESULT.HID_ERR_CONNECTION_TIMEOUT;                               
 
                             default:
                                 //In the case something went wrong the User should be informed about that something wrong happens.
                                 FileIO.CancelIo(p_ReadHandle);
-                                FileIO.GetOverlappedResult(p_ReadHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                FileIO.GetOverlappedResult(p_ReadHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                 if (!(p_ReadHandle.IsInvalid) && !(p_ReadHandle.IsClosed))
                                 {
                                     p_ReadHandle.Close();
@@ -466,7 +466,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     // Copies only the bytes actually transferred. The count comes from ReadFile on
                     // immediate completion, or from GetOverlappedResult after the wait. The rest
                     // of p_ReadBuffer keeps its old contents.
-                    Marshal.Copy(p_BufferPtr, p_ReadBuffer, 0 , p_NumberOfBytesTransferred);
+                    Marshal.Copy(l_BufferPtr, p_ReadBuffer, 0 , l_NumberOfBytesTransferred);
                     return HID_RESULT.HID_OK;
                 }
                 catch (Exception e)
@@ -478,17 +478,17 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 }
                 finally
                 {
-                    if (p_BufferPtr != IntPtr.Zero)
+                    if (l_BufferPtr != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(p_BufferPtr);
+                        Marshal.FreeHGlobal(l_BufferPtr);
                     }
-                    if (p_PointerToDataBuffer != IntPtr.Zero)
+                    if (l_PointerToDataBuffer != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(p_PointerToDataBuffer);
+                        Marshal.FreeHGlobal(l_PointerToDataBuffer);
                     }
                     // The per-read event is closed on every path, including the early returns
                     // above.
-                    FileIO.CloseHandle(p_EventHandle);
+                    FileIO.CloseHandle(l_EventHandle);
                     CDebug.Leave();
                 }
             }
@@ -579,31 +579,31 @@ namespace VELRORA.DEVICE_FRAMEWORK
             internal override HID_RESULT Write(SafeFileHandle p_WriteHandle, byte[] p_WriteBuffer, Int32 p_Timeout) 
             {
                 CDebug.Enter();
-                nint p_EventHandle = IntPtr.Zero;
-                NativeOverlapped p_HidOverlapped = new NativeOverlapped();
-                nint p_BufferPtr = IntPtr.Zero;
-                nint p_PointerToDataBuffer = IntPtr.Zero;
-                Int32 p_NumberOfBytesTransferred = 0;
+                nint l_EventHandle = IntPtr.Zero;
+                NativeOverlapped l_HidOverlapped = new NativeOverlapped();
+                nint l_BufferPtr = IntPtr.Zero;
+                nint l_PointerToDataBuffer = IntPtr.Zero;
+                Int32 l_NumberOfBytesTransferred = 0;
 
                 try
                 {
-                    p_EventHandle = FileIO.CreateEvent(IntPtr.Zero, false, false, "");
-                    m_Events[1]= p_EventHandle;
-                    p_HidOverlapped.OffsetLow = 0;
-                    p_HidOverlapped.OffsetHigh= 0;
-                    p_HidOverlapped.EventHandle = p_EventHandle;
+                    l_EventHandle = FileIO.CreateEvent(IntPtr.Zero, false, false, "");
+                    m_Events[1]= l_EventHandle;
+                    l_HidOverlapped.OffsetLow = 0;
+                    l_HidOverlapped.OffsetHigh= 0;
+                    l_HidOverlapped.EventHandle = l_EventHandle;
                     
                     // The driver reads the report from this unmanaged buffer, which stays in place
                     // while the write is pending.
-                    p_BufferPtr = Marshal.AllocHGlobal(p_WriteBuffer.Length);
-                    Marshal.Copy(p_WriteBuffer, 0, p_BufferPtr, p_WriteBuffer.Length);
-                    p_PointerToDataBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(p_HidOverlapped));
-                    Marshal.StructureToPtr(p_HidOverlapped, p_PointerToDataBuffer, false);
-                    p_NumberOfBytesTransferred = 0;
+                    l_BufferPtr = Marshal.AllocHGlobal(p_WriteBuffer.Length);
+                    Marshal.Copy(p_WriteBuffer, 0, l_BufferPtr, p_WriteBuffer.Length);
+                    l_PointerToDataBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(l_HidOverlapped));
+                    Marshal.StructureToPtr(l_HidOverlapped, l_PointerToDataBuffer, false);
+                    l_NumberOfBytesTransferred = 0;
                   
                     //try to write the HID output report, WriteFile is an asynchrone call. result will be reported in the overlapped parameter.
 
-                    Boolean p_WriteFileRet = FileIO.WriteFile(p_WriteHandle, p_BufferPtr, p_WriteBuffer.Length, ref p_NumberOfBytesTransferred, p_PointerToDataBuffer);
+                    Boolean l_WriteFileRet = FileIO.WriteFile(p_WriteHandle, l_BufferPtr, p_WriteBuffer.Length, ref l_NumberOfBytesTransferred, l_PointerToDataBuffer);
                     // Error 1167 is checked before the WriteFile result, so an unplugged device
                     // fails at once instead of waiting out the full timeout.
                     if (FileIO.GetLastError() == 1167) {
@@ -612,11 +612,11 @@ namespace VELRORA.DEVICE_FRAMEWORK
                         //close immediately since the timeout waiting for an error is too long.
                         return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;
                     }
-                    else if (p_WriteFileRet == false) {
+                    else if (l_WriteFileRet == false) {
                         //if write is pending
                         //WriteFile request is pending. Wait for completion
-                        Int32 p_Result = FileIO.WaitForMultipleObjects(2,m_Events, false, (UInt32)p_Timeout);
-                        switch (p_Result) {
+                        Int32 l_Result = FileIO.WaitForMultipleObjects(2,m_Events, false, (UInt32)p_Timeout);
+                        switch (l_Result) {
                             
                             case 0x00000000:
                                 //if interrupt transfer has closed
@@ -624,14 +624,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
                                     FileIO.CancelIo(p_WriteHandle);
                                     // Waits until the cancelled write has completed, before finally
                                     // frees the memory the driver reads from.
-                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                    FileIO.GetOverlappedResult(p_WriteHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                     p_WriteHandle.Close();
                                 }
                                 return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;
 
                             case 0x00000001:
                             //if write has completed
-                                if (FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, false) == false) {
+                                if (FileIO.GetOverlappedResult(p_WriteHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, false) == false) {
                                     if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                         FileIO.CancelIo(p_WriteHandle);
                                         p_WriteHandle.Close();
@@ -646,7 +646,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                                 //if timeout occurred
                                 if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                     FileIO.CancelIo(p_WriteHandle);
-                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                    FileIO.GetOverlappedResult(p_WriteHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                     return HID_RESULT.HID_ERR_CONNECTION_TIMEOUT;
                                 }
                                 else {
@@ -657,7 +657,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                                 //In the case something went wrong the User should be informed about that something wrong happens.
                                 if (!p_WriteHandle.IsClosed && !p_WriteHandle.IsInvalid) {
                                     FileIO.CancelIo(p_WriteHandle);
-                                    FileIO.GetOverlappedResult(p_WriteHandle, p_PointerToDataBuffer, ref p_NumberOfBytesTransferred, true);
+                                    FileIO.GetOverlappedResult(p_WriteHandle, l_PointerToDataBuffer, ref l_NumberOfBytesTransferred, true);
                                     p_WriteHandle.Close();
                                 }
                                 return HID_RESULT.HID_ERR_CONNECTION_INTERRUPTED;                               
@@ -674,18 +674,18 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 }
                 finally
                 {
-                    if (p_BufferPtr != IntPtr.Zero)
+                    if (l_BufferPtr != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(p_BufferPtr);
+                        Marshal.FreeHGlobal(l_BufferPtr);
                     }
-                    if (p_PointerToDataBuffer != IntPtr.Zero)
+                    if (l_PointerToDataBuffer != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(p_PointerToDataBuffer);
+                        Marshal.FreeHGlobal(l_PointerToDataBuffer);
                     }
                     // The per-write event is closed on every path.
-                    if (p_EventHandle != IntPtr.Zero)
+                    if (l_EventHandle != IntPtr.Zero)
                     {
-                        FileIO.CloseHandle(p_EventHandle);
+                        FileIO.CloseHandle(l_EventHandle);
                     }
                     CDebug.Leave();
                 }
