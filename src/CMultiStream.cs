@@ -173,7 +173,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             while(tmpByteCounter < p_BufferSize) {
                 // Chunks are capped at 80 bytes including bytes already buffered; the last partial
                 // chunk stays buffered until Flush or the next PutData.
-                tmpChunkSize = 80 - m_SendBuffer.Count;
+                tmpChunkSize = (Int32)MULTI_STREAM_CONFIG.PAYLOAD_SIZE - m_SendBuffer.Count;
                 if(tmpChunkSize > p_BufferSize - tmpByteCounter) {
                     tmpChunkSize = p_BufferSize - tmpByteCounter;
                 }

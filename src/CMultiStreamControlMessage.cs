@@ -23,13 +23,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
         private uint CalculateCRC32()
         {
             this.m_Crc32.ResetCRC();
-            byte[] buffer = BitConverter.GetBytes(this.StreamID);
-            this.m_Crc32.AppendBlock(buffer, buffer.Length);
+            byte[] l_Buffer = BitConverter.GetBytes(this.StreamID);
+            this.m_Crc32.AppendBlock(l_Buffer, l_Buffer.Length);
             this.m_Crc32.Append(this.PayloadSize);
             this.m_Crc32.Append(this.SequenzeNumber);
             this.m_Crc32.Append(this.ControlFlags);
-            buffer = BitConverter.GetBytes(this.PayloadCrc32);
-            this.m_Crc32.AppendBlock(buffer, buffer.Length);
+            l_Buffer = BitConverter.GetBytes(this.PayloadCrc32);
+            this.m_Crc32.AppendBlock(l_Buffer, l_Buffer.Length);
             return this.m_Crc32.GetCRC();
         }
 
@@ -42,24 +42,24 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             // When reading, the archive replaces 60 with the received byte; any other value means
             // the message start is misaligned.
-            byte num = 60;
-            p_Archive.Process(ref num);
-            if (num != 60)
+            byte l_StartByte = 60;
+            p_Archive.Process(ref l_StartByte);
+            if (l_StartByte != 60)
             {
                 throw new CSerializationException(SERIALIZATION_EXCEPTION_ERROR.DATA_MISMATCH);
             }
             // Computed before the fields are processed, so a writer sends the checksum of its
             // current fields. A reader overwrites it with the received value.
-            uint num2 = this.CalculateCRC32();
+            uint l_CRC32 = this.CalculateCRC32();
             p_Archive.Process(ref this.StreamID);
             p_Archive.Process(ref this.PayloadSize);
             p_Archive.Process(ref this.SequenzeNumber);
             p_Archive.Process(ref this.ControlFlags);
             p_Archive.Process(ref this.PayloadCrc32);
-            p_Archive.Process(ref num2);
+            p_Archive.Process(ref l_CRC32);
             // When reading, this compares the received checksum with one computed over the
             // received fields.
-            if (num2 != this.CalculateCRC32())
+            if (l_CRC32 != this.CalculateCRC32())
             {
                 throw new CDataCorruptedException();
             }
@@ -67,28 +67,28 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         public override string ToString()
         {
-            string str = "";
-            if ((this.ControlFlags & 4) != 0)
+            string l_Type = "";
+            if ((this.ControlFlags & (byte)MULTI_STREAM_CONTROL_FLAG.SYNC) != 0)
             {
-                str = str + "Sync";
+                l_Type += "Sync";
             }
             else
             {
-                str = str + "Data";
+                l_Type += "Data";
             }
-            if ((this.ControlFlags & 1) != 0)
+            if ((this.ControlFlags & (byte)MULTI_STREAM_CONTROL_FLAG.ACK) != 0)
             {
-                str = str + " Ack";
+                l_Type += " Ack";
             }
-            if ((this.ControlFlags & 2) != 0)
+            if ((this.ControlFlags & (byte)MULTI_STREAM_CONTROL_FLAG.NACK) != 0)
             {
-                str = str + " NAck";
+                l_Type += " NAck";
             }
-            if ((this.ControlFlags & 8) != 0)
+            if ((this.ControlFlags & (byte)MULTI_STREAM_CONTROL_FLAG.CORRUPTED) != 0)
             {
-                str = str + " Corrupted";
+                l_Type += " Corrupted";
             }
-            return string.Format("Target: {0,3}  SeqNr: {1,5} Type: {2,14} Datasize: {3,3}", new object[] { this.StreamID, this.SequenzeNumber, str, this.PayloadSize });
+            return string.Format("Target: {0,3}  SeqNr: {1,5} Type: {2,14} Datasize: {3,3}", this.StreamID, this.SequenzeNumber, l_Type, this.PayloadSize);
         }
     }
 }

@@ -110,7 +110,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             Byte[] tmpPayload;
             // The receive thread blocks without limit for input; stopping comes from closing or
             // m_Running.
-            m_BaseStream.InputTimeout = -1;
+            m_BaseStream.InputTimeout = (Int32)MULTI_STREAM_CONFIG.RECEIVE_TIMEOUT;
             Int32 tmpInvalidProtocolCounter = 0;
 
             while(m_Running) {
@@ -120,17 +120,17 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
                     // RECEIVE MESSAGE
                     if(!ReceiveMessageData(out tmpPayload)) {
-                        // A payload CRC mismatch on a data frame is answered with control 8 so the
+                        // A payload CRC mismatch on a data frame is answered with CORRUPTED so the
                         // sender retries; control frames with bad payloads are just dropped.
                         if(m_IsConnected && m_ReceiveMessage.ControlFlags == 0) {
-                            SendControlMessage(8);
+                            SendControlMessage((Byte)MULTI_STREAM_CONTROL_FLAG.CORRUPTED);
                         }
                         continue;
                     }
 
-                    // Until synchronised, only frames with flag 4 set are taken in; everything
+                    // Until synchronised, only frames with the SYNC flag are taken in; everything
                     // else is ignored.
-                    if(m_IsConnected == false && (m_ReceiveMessage.ControlFlags & 4) == 0) {
+                    if(m_IsConnected == false && (m_ReceiveMessage.ControlFlags & (Byte)MULTI_STREAM_CONTROL_FLAG.SYNC) == 0) {
                         continue;
                     }                    
 
@@ -140,7 +140,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                             Byte tmpSequenceNumberDelta = (Byte)(m_ReceiveMessage.SequenzeNumber - m_RemoteSequenzeNumber);
                             switch(tmpSequenceNumberDelta) {
                                 case 0: // DUPLICATE. RESEND ACK.
-                                    SendControlMessage(1);
+                                    SendControlMessage((Byte)MULTI_STREAM_CONTROL_FLAG.ACK);
                                     break;
                                 case 1: // NORMAL SEQUENCE. PROCESS MESSAGE.
                                     m_RemoteSequenzeNumber++;
@@ -148,22 +148,22 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                                     lock(m_Streams) {
                                         if(m_Streams.TryGetValue(m_ReceiveMessage.StreamID, out tmpStream)) {
                                             tmpStream.StoreReceivedData(tmpPayload);
-                                            SendControlMessage(1);
+                                            SendControlMessage((Byte)MULTI_STREAM_CONTROL_FLAG.ACK);
                                         } else {
-                                            SendControlMessage(2);
+                                            SendControlMessage((Byte)MULTI_STREAM_CONTROL_FLAG.NACK);
                                         }
                                     }                                    
                                     break;
                                 // Any other gap means frames were lost; the peer is asked to
                                 // resync and local streams are marked reset.
                                 default: //INSUFFICIENT SEQUENCE. RESET STREAM
-                                    SendControlMessage(6);
+                                    SendControlMessage((Byte)(MULTI_STREAM_CONTROL_FLAG.SYNC | MULTI_STREAM_CONTROL_FLAG.NACK));
                                     m_ConnectedEvent.Reset();
                                     m_IsConnected = false;
                                     throw new CStreamResetException();								    
                             }
                             break;
-                        case 1:
+                        case (Byte)MULTI_STREAM_CONTROL_FLAG.ACK:
                             // Acks, nacks and corruption reports only count when they name the
                             // frame currently awaiting an answer, so late replies to earlier
                             // frames are ignored.
@@ -171,17 +171,17 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                                 m_AckReceivedEvent.Set();
                             }
                             break;
-                        case 2:
+                        case (Byte)MULTI_STREAM_CONTROL_FLAG.NACK:
                             if(m_ReceiveMessage.SequenzeNumber == m_LocalSequenzeNumber) {
                                 m_NAckReceivedEvent.Set();
                             }
                             break;
-                        case 8:
+                        case (Byte)MULTI_STREAM_CONTROL_FLAG.CORRUPTED:
                             if(m_ReceiveMessage.SequenzeNumber == m_LocalSequenzeNumber) {
                                 m_CorrputedReceivedEvent.Set();
                             }
                             break;
-                        case 4:
+                        case (Byte)MULTI_STREAM_CONTROL_FLAG.SYNC:
                             // A sync request carries the peer's last used sequence, so its next
                             // data frame is seen as 1. Answering with the last used local sequence
                             // lets the peer expect m_LocalSequenzeNumber plus one next.
@@ -191,7 +191,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                             m_ConnectedEvent.Set();
                             tmpInvalidProtocolCounter = 0;
                             break;
-                        case 5:
+                        case (Byte)(MULTI_STREAM_CONTROL_FLAG.SYNC | MULTI_STREAM_CONTROL_FLAG.ACK):
                             if(m_ReceiveMessage.PayloadSize == 1) {
                                 m_RemoteSequenzeNumber = tmpPayload[0];
                                 m_IsConnected = true;
@@ -199,9 +199,9 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                                 tmpInvalidProtocolCounter = 0;
                             }                            
                             break;
-                        case 6:
+                        case (Byte)(MULTI_STREAM_CONTROL_FLAG.SYNC | MULTI_STREAM_CONTROL_FLAG.NACK):
                             m_ReceiveMessage.SequenzeNumber = m_LocalSequenzeNumber;
-                            m_ReceiveMessage.ControlFlags = 4;
+                            m_ReceiveMessage.ControlFlags = (Byte)MULTI_STREAM_CONTROL_FLAG.SYNC;
                             m_ReceiveMessage.PayloadSize = 0;
                             m_ReceiveMessage.PayloadCrc32 = 0;
                             m_IsConnected = false;
@@ -210,7 +210,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                             // protocol.
                             tmpInvalidProtocolCounter++;
 
-                            if(tmpInvalidProtocolCounter >= 5) {
+                            if(tmpInvalidProtocolCounter >= (Int32)MULTI_STREAM_CONFIG.ERROR_COUNT_MAX) {
                                 throw new CIOException(IO_EXCEPTION_ERROR.CLOSED);
                             }
 
@@ -273,7 +273,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             m_ReceiveCrc32.AppendBlock(tmpPayload, tmpPayload.Length);
             m_ReceiveMessage.PayloadSize = (Byte)tmpPayload.Length;
             m_ReceiveMessage.PayloadCrc32 = m_ReceiveCrc32.GetCRC();
-            m_ReceiveMessage.ControlFlags = 5;
+            m_ReceiveMessage.ControlFlags = (Byte)(MULTI_STREAM_CONTROL_FLAG.SYNC | MULTI_STREAM_CONTROL_FLAG.ACK);
             lock(m_SendRoot) {
                 m_BaseStream.OutputTimeout = -1;
                 m_BaseStream.Put(m_ReceiveMessage);
@@ -309,7 +309,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         /// </summary>
         private void SeekMessage() {
             List<Byte> tmpMessageChunk = new List<Byte>();
-            Byte[] tmpBuffer = new Byte[16];
+            Byte[] tmpBuffer = new Byte[(Int32)MULTI_STREAM_CONFIG.MESSAGE_SIZE];
             Byte tmpInputByte;
 
             m_BaseStream.Get(tmpBuffer, tmpBuffer.Length);
@@ -318,7 +318,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
             while(true) {
                 try {
-                    CArchive.DeserializeFromBuffer(m_ReceiveMessage, tmpMessageChunk.ToArray(), 16);
+                    CArchive.DeserializeFromBuffer(m_ReceiveMessage, tmpMessageChunk.ToArray(), (Int32)MULTI_STREAM_CONFIG.MESSAGE_SIZE);
                     break;
                 } catch(CSerializationException) {
                 } catch(CDataCorruptedException) {                    
@@ -341,7 +341,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
             try {
                 while(m_IsConnected == false) {
                     m_SendMessage.SequenzeNumber = m_LocalSequenzeNumber;
-                    m_SendMessage.ControlFlags = 4;
+                    m_SendMessage.ControlFlags = (Byte)MULTI_STREAM_CONTROL_FLAG.SYNC;
                     m_SendMessage.PayloadSize = 0;
                     m_SendMessage.PayloadCrc32 = 0;
 
@@ -353,12 +353,12 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
                     // Each sync attempt waits at most 500 ms or the time left, and five failed
                     // attempts close the stream.
-                    if(m_ConnectedEvent.WaitOne(p_Timeout.GetMinTimeLeft(500))) {
+                    if(m_ConnectedEvent.WaitOne(p_Timeout.GetMinTimeLeft((Int32)MULTI_STREAM_CONFIG.ACK_TIMEOUT))) {
                         break;
                     }
 
                     tmpConnectionTries++;
-                    if(tmpConnectionTries >= 5) {
+                    if(tmpConnectionTries >= (Int32)MULTI_STREAM_CONFIG.ERROR_COUNT_MAX) {
                         throw new CIOException(IO_EXCEPTION_ERROR.CLOSED);
                     }
                 }
@@ -384,7 +384,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                     
                 // Up to five sends, each waiting at most 500 ms for a reply; corruption reports
                 // and silence both trigger another send.
-                for(tmpSendRetrys = 0; tmpSendRetrys < 5; tmpSendRetrys++) {
+                for(tmpSendRetrys = 0; tmpSendRetrys < (Int32)MULTI_STREAM_CONFIG.ERROR_COUNT_MAX; tmpSendRetrys++) {
                     lock(m_SendRoot) {
                         m_BaseStream.OutputTimeout = p_Timeout.GetTimeLeft();
                         m_BaseStream.Put(m_SendMessage);
@@ -394,7 +394,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                         m_BaseStream.Flush();
                     }
 
-                    switch(WaitHandle.WaitAny(m_ReceiveWaitEvents, p_Timeout.GetMinTimeLeft(500))) {
+                    switch(WaitHandle.WaitAny(m_ReceiveWaitEvents, p_Timeout.GetMinTimeLeft((Int32)MULTI_STREAM_CONFIG.ACK_TIMEOUT))) {
                         case 2:     /* Message corrupted at receive side -> Retry Send */
                         case WaitHandle.WaitTimeout:    /* No Ack received -> Retry Send */
                             break;
