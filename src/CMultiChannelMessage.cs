@@ -52,9 +52,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		/// <returns>MESSAGE_RESULT</returns>
 		public MESSAGE_RESULT Create(UInt16 p_ChannelId, Int32 p_PayloadOffset, Int32 p_PayloadSize)
 		{
-			// Type 1 is the only type the multi-channel factory builds, and the header size is
+			// DATA is the only type the multi-channel factory builds, and the header size is
 			// taken before the new payload size is set here.
-			Create((UInt16)1); // payload message type
+			Create((UInt16)MULTI_CHANNEL_MESSAGE_TYPE.DATA);
 
 			m_Data.channelId      = p_ChannelId;
 			m_Data.m_PayloadOffset    = p_PayloadOffset;            

@@ -33,9 +33,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		{
 			p_Message = null;
 
-			// Type 1 is the payload message built by CMultiChannelMessage.Create; every other type
+			// DATA is the payload message built by CMultiChannelMessage.Create; every other type
 			// yields ERR_UNKNOWN_TYPE and a null message.
-			if (p_MessageType == 1) // payload message type
+			if (p_MessageType == (UInt16)MULTI_CHANNEL_MESSAGE_TYPE.DATA)
 			{
 				p_Message = new CMultiChannelMessage();
 			}

@@ -51,7 +51,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
             // Payload per segment is the link MTU minus the serialized size of an empty segment
             // header, so every segment including its header fits one frame.
-            m_PayloadSize = (int)m_CommunicationChannel.GetMTU() - m_SendMessage.GetSizeSerialized();
+            m_PayloadSize = m_CommunicationChannel.GetMTU() - m_SendMessage.GetSizeSerialized();
             m_MinimumPayloadSize = tmpMessage.GetSizeSerialized();
 
             // A payload smaller than an empty message's serialized size could never carry the size
