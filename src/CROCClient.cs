@@ -32,8 +32,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
             this.m_ErrorCount = 0;
             // 10000 ms for both directions while the object list is loaded; stubs later overwrite
             // these with their own timeout.
-            this.m_BaseStream.InputTimeout = 0x2710;
-            this.m_BaseStream.OutputTimeout = 0x2710;
+            this.m_BaseStream.InputTimeout = (int)ROC_CONFIG.CLIENT_COMMUNICATION_TIMEOUT;
+            this.m_BaseStream.OutputTimeout = (int)ROC_CONFIG.CLIENT_COMMUNICATION_TIMEOUT;
             // Contacts the server at once, so Create throws if the server does not answer.
             this.ReloadServerObjects();
         }
@@ -153,7 +153,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 // Prefixes the forward marker so the server treats the following bytes as payload
                 // for the selected object.
-                this.m_BaseStream.Put((byte) 4);
+                this.m_BaseStream.Put((byte) ROC_PROTOCOL.RQ_FORWARD);
                 this.m_BaseStream.Put(p_Buffer, p_BufferSize);
             }
             catch (TimeoutException)
@@ -174,7 +174,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             try
             {
-                this.m_BaseStream.Put((byte) 4);
+                this.m_BaseStream.Put((byte) ROC_PROTOCOL.RQ_FORWARD);
                 this.m_BaseStream.Put(p_Object);
             }
             catch (TimeoutException)
@@ -199,14 +199,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             try
             {
-                byte num;
-                this.m_BaseStream.Get(out num);
-                switch (((ROC_PROTOCOL) num))
+                byte l_Answer;
+                this.m_BaseStream.Get(out l_Answer);
+                switch ((ROC_PROTOCOL) l_Answer)
                 {
                     case ROC_PROTOCOL.RQ_PING:
                     case ROC_PROTOCOL.RQ_FORWARD:
                     case ROC_PROTOCOL.ACK:
-                        return ((ROC_PROTOCOL) num);
+                        return (ROC_PROTOCOL) l_Answer;
 
                     case ROC_PROTOCOL.NACK_REQUEST_UNKNOWN:
                         throw new CROCProtocolException(ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_REQUEST_UNKNOWN);
@@ -245,12 +245,12 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public void RegisterObject(IROCClientObject p_ROCObject)
         {
-            ushort num = (ushort) this.m_RegisteredROCObjects.Count;
-            for (ushort index = 0; index < num; index = (ushort) (index + 1))
+            ushort l_Count = (ushort) this.m_RegisteredROCObjects.Count;
+            for (ushort l_Index = 0; l_Index < l_Count; l_Index++)
             {
-                if (((CROCObject) this.m_RegisteredROCObjects[index]).Equals((CROCObject) p_ROCObject))
+                if (((CROCObject) this.m_RegisteredROCObjects[l_Index]).Equals(p_ROCObject))
                 {
-                    p_ROCObject.SetROCClient(this, index);
+                    p_ROCObject.SetROCClient(this, l_Index);
                     return;
                 }
             }
@@ -275,7 +275,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             // Clearing happens before the lock is taken, so another thread may briefly see an
             // empty list.
             this.m_RegisteredROCObjects.Clear();
-            CROCProtocolException exception = null;
+            CROCProtocolException l_LastException = null;
             this.m_CommunicationMutex.WaitOne();
             try
             {
@@ -284,20 +284,20 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     try
                     {
-                        this.m_BaseStream.Put((byte) 2);
+                        this.m_BaseStream.Put((byte) ROC_PROTOCOL.RQ_GET_OBJECT_LIST);
                         this.m_BaseStream.Flush();
                         if (this.ReceiveROCAnswer() == ROC_PROTOCOL.ACK)
                         {
-                            ushort num;
+                            ushort l_ObjectCount;
                             // Entry count precedes the entries; 0 leaves an empty list and still
                             // counts as success.
-                            this.m_BaseStream.Get(out num);
+                            this.m_BaseStream.Get(out l_ObjectCount);
                             this.m_RegisteredROCObjects.Clear();
-                            for (ushort i = 0; i < num; i = (ushort) (i + 1))
+                            for (ushort i = 0; i < l_ObjectCount; i++)
                             {
-                                CROCNameObject item = new CROCNameObject();
-                                this.m_BaseStream.Get(item);
-                                this.m_RegisteredROCObjects.Add(item);
+                                CROCNameObject l_Object = new CROCNameObject();
+                                this.m_BaseStream.Get(l_Object);
+                                this.m_RegisteredROCObjects.Add(l_Object);
                             }
                             return;
                         }
@@ -305,10 +305,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
                         // resync.
                         this.m_ErrorCount++;
                     }
-                    catch (CROCProtocolException exception2)
+                    catch (CROCProtocolException l_Exception)
                     {
                         this.m_ErrorCount++;
-                        exception = exception2;
+                        l_LastException = l_Exception;
                     }
                     catch (CStreamResetException)
                     {
@@ -324,7 +324,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     }
                     // 5 attempts in total share the counter with SyncCommunication, so failed
                     // syncs also use up attempts.
-                    if (this.m_ErrorCount >= 5)
+                    if (this.m_ErrorCount >= (int)ROC_CONFIG.ERROR_COUNT_MAX)
                     {
                         break;
                     }
@@ -339,9 +339,9 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     }
                 }
                 // The last protocol error seen is preferred over a plain no-response error.
-                if (exception != null)
+                if (l_LastException != null)
                 {
-                    throw exception;
+                    throw l_LastException;
                 }
                 throw new CROCProtocolException(ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_NO_RESPONSE);
             }
@@ -363,13 +363,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public void SelectObject(ushort p_ServerObjectID)
         {
-            CROCProtocolException exception = null;
+            CROCProtocolException l_LastException = null;
             this.m_ErrorCount = 0;
             while (true)
             {
                 try
                 {
-                    this.m_BaseStream.Put((byte) 3);
+                    this.m_BaseStream.Put((byte) ROC_PROTOCOL.RQ_SELECT_OBJECT);
                     this.m_BaseStream.Put(p_ServerObjectID);
                     this.m_BaseStream.Flush();
                     if (this.ReceiveROCAnswer() == ROC_PROTOCOL.ACK)
@@ -378,14 +378,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     }
                     this.m_ErrorCount++;
                 }
-                catch (CROCProtocolException exception2)
+                catch (CROCProtocolException l_Exception)
                 {
                     this.m_ErrorCount++;
-                    exception = exception2;
+                    l_LastException = l_Exception;
                     // An unknown object cannot succeed on retry, so it is thrown at once.
-                    if (exception2.ErrorType == ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_OBJECT_UNKNOWN)
+                    if (l_Exception.ErrorType == ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_OBJECT_UNKNOWN)
                     {
-                        throw exception2;
+                        throw l_Exception;
                     }
                 }
                 catch (CStreamResetException)
@@ -402,40 +402,40 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     // retrying.
                     throw new CROCProtocolException(ROC_PROTOCOL_EXCEPTION_ERROR.CONNECTION_CLOSED);
                 }
-                if (this.m_ErrorCount >= 5)
+                if (this.m_ErrorCount >= (int)ROC_CONFIG.ERROR_COUNT_MAX)
                 {
                     break;
                 }
                 // Unlike the reload loop, a failed sync here ends the retries with its exception.
                 this.SyncCommunication();
             }
-            if (exception != null)
+            if (l_LastException != null)
             {
-                throw exception;
+                throw l_LastException;
             }
             throw new CROCProtocolException(ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_NO_RESPONSE);
         }
 
         /// <summary>
-        /// Resync handshake: flush, wait about 10 seconds (0x2774 ms) for the link to settle, reset
-        /// the stream, then send byte 1 and expect the same byte back. It stops once m_ErrorCount
+        /// Resync handshake: flush, wait about 10 seconds (10100 ms) for the link to settle, reset
+        /// the stream, then send RQ_PING and expect the same byte back. It stops once m_ErrorCount
         /// reaches 5, counting earlier failures too.
         /// </summary>
         private void SyncCommunication()
         {
-            byte num = 1;
-            while (this.m_ErrorCount < 5)
+            byte l_Ping = (byte) ROC_PROTOCOL.RQ_PING;
+            while (this.m_ErrorCount < (int)ROC_CONFIG.ERROR_COUNT_MAX)
             {
                 try
                 {
                     this.m_BaseStream.Flush();
-                    Thread.Sleep(0x2774);
+                    Thread.Sleep(10100);
                     this.m_BaseStream.Sync();
-                    this.m_BaseStream.Put(num);
+                    this.m_BaseStream.Put(l_Ping);
                     this.m_BaseStream.Flush();
-                    byte num2;
-                    this.m_BaseStream.Get(out num2);
-                    if (num2 == num)
+                    byte l_Answer;
+                    this.m_BaseStream.Get(out l_Answer);
+                    if (l_Answer == l_Ping)
                     {
                         return;
                     }

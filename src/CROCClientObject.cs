@@ -20,15 +20,15 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public void Create(string p_ObjectName, string p_ObjectVersion, string p_ProtocolVersion)
         {
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(p_ObjectName);
-            this.m_ObjectName.AllocateBuffer(bytes.Length);
-            Array.Copy(bytes, this.m_ObjectName.GetBuffer(), this.m_ObjectName.GetSize());
-            bytes = System.Text.Encoding.ASCII.GetBytes(p_ObjectVersion);
-            this.m_ObjectVersion.AllocateBuffer(bytes.Length);
-            Array.Copy(bytes, this.m_ObjectVersion.GetBuffer(), this.m_ObjectVersion.GetSize());
-            bytes = System.Text.Encoding.ASCII.GetBytes(p_ProtocolVersion);
-            this.m_ProtocolVersion.AllocateBuffer(bytes.Length);
-            Array.Copy(bytes, this.m_ProtocolVersion.GetBuffer(), this.m_ProtocolVersion.GetSize());
+            byte[] l_Bytes = System.Text.Encoding.ASCII.GetBytes(p_ObjectName);
+            this.m_ObjectName.AllocateBuffer(l_Bytes.Length);
+            Array.Copy(l_Bytes, this.m_ObjectName.GetBuffer(), this.m_ObjectName.GetSize());
+            l_Bytes = System.Text.Encoding.ASCII.GetBytes(p_ObjectVersion);
+            this.m_ObjectVersion.AllocateBuffer(l_Bytes.Length);
+            Array.Copy(l_Bytes, this.m_ObjectVersion.GetBuffer(), this.m_ObjectVersion.GetSize());
+            l_Bytes = System.Text.Encoding.ASCII.GetBytes(p_ProtocolVersion);
+            this.m_ProtocolVersion.AllocateBuffer(l_Bytes.Length);
+            Array.Copy(l_Bytes, this.m_ProtocolVersion.GetBuffer(), this.m_ProtocolVersion.GetSize());
         }
 
         public ushort ServerObjectID

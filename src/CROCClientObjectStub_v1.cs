@@ -12,7 +12,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         public void Create(string p_ObjectName, string p_ObjectVersion)
         {
             this.Create(p_ObjectName, p_ObjectVersion, "0.0.1");
-            this.m_Timeout = 0x2710;
+            this.m_Timeout = (int)ROC_CONFIG.CLIENT_COMMUNICATION_TIMEOUT;
         }
 
         protected void AcquireCommunication()
@@ -50,13 +50,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         protected ROC_OBJECT_PROTOCOL_V1 ReceiveObjectAnswer()
         {
-            byte num;
-            this.m_ROCClient.Get(out num);
-            switch (((ROC_OBJECT_PROTOCOL_V1) num))
+            byte l_Answer;
+            this.m_ROCClient.Get(out l_Answer);
+            switch ((ROC_OBJECT_PROTOCOL_V1) l_Answer)
             {
                 case ROC_OBJECT_PROTOCOL_V1.ACK_FUNCTION_CALLED:
                 case ROC_OBJECT_PROTOCOL_V1.ACK_FUNCTION_AVALIABLE:
-                    return ((ROC_OBJECT_PROTOCOL_V1) num);
+                    return (ROC_OBJECT_PROTOCOL_V1) l_Answer;
 
                 case ROC_OBJECT_PROTOCOL_V1.NACK_FUNCTION_UNKNOWN:
                     throw new CROCProtocolException(ROC_PROTOCOL_EXCEPTION_ERROR.SERVER_FUNCTION_UNKNOWN);
