@@ -22,7 +22,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(0);
+                SelectInterfaceFunction((ushort)FRAMEWORK_IDENTIFICATION_FUNCTION.GET_RUN_MODE);
                 byte l_Mode;
                 m_ROCClient.Get(out l_Mode);
                 WaitForExecution();
@@ -43,7 +43,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(1);
+                SelectInterfaceFunction((ushort)FRAMEWORK_IDENTIFICATION_FUNCTION.START_BOOTLOADER);
                 byte l_Result;
                 m_ROCClient.Get(out l_Result);
                 WaitForExecution();
@@ -66,7 +66,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(2);
+                SelectInterfaceFunction((ushort)FRAMEWORK_IDENTIFICATION_FUNCTION.GET_INFORMATION);
                 m_ROCClient.Put((byte)p_Info);
                 m_ROCClient.Flush();
 
@@ -93,7 +93,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(3);
+                SelectInterfaceFunction((ushort)FRAMEWORK_IDENTIFICATION_FUNCTION.SET_INFORMATION);
                 m_ROCClient.Put((byte)p_Info);
                 m_ROCClient.Put(p_Data);
                 m_ROCClient.Flush();

@@ -18,12 +18,12 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             // Random.Next(10000) yields 0 to 9999, so a probability of 10000 or more corrupts
             // every byte and 0 or less never does.
-            if (this.m_Random.Next(0x2710) < this.m_CorruptProbability)
+            if (this.m_Random.Next(10000) < this.m_CorruptProbability)
             {
                 Console.WriteLine("Data: Corrupted");
                 // Adds a random byte value modulo 256; when that value happens to be 0, the byte
                 // stays unchanged even though "Corrupted" is logged.
-                p_Byte = (byte) (p_Byte + ((byte) this.m_Random.Next()));
+                p_Byte = (byte) (p_Byte + this.m_Random.Next());
             }
         }
 
@@ -46,14 +46,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             for (int i = 0; i < p_BufferSize; i++)
             {
-                byte num2;
-                this.m_BaseStream.Get(out num2);
+                byte l_Byte;
+                this.m_BaseStream.Get(out l_Byte);
                 // A lost byte on input is discarded and the loop index is stepped back, so the
                 // buffer is still filled completely, with later bytes taking its place.
                 if (!this.GetLost())
                 {
-                    this.CorruptData(ref num2);
-                    p_Buffer[i] = num2;
+                    this.CorruptData(ref l_Byte);
+                    p_Buffer[i] = l_Byte;
                     continue;
                 }
                 // With a loss probability of 10000 or more, every byte is dropped and this loop
@@ -69,14 +69,14 @@ namespace VELRORA.DEVICE_FRAMEWORK
 
         private bool GetLost()
         {
-            return (this.m_Random.Next(0x2710) < this.m_LostProbability);
+            return (this.m_Random.Next(10000) < this.m_LostProbability);
         }
 
         public override void PutData(byte[] p_Buffer, int p_BufferSize)
         {
             for (int i = 0; i < p_BufferSize; i++)
             {
-                byte num = p_Buffer[i];
+                byte l_Byte = p_Buffer[i];
                 // On output, a lost byte is simply not forwarded, so the base stream receives
                 // fewer bytes than p_BufferSize.
                 if (this.GetLost())
@@ -85,9 +85,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 }
                 else
                 {
-                    byte num3 = num;
-                    this.CorruptData(ref num3);
-                    this.m_BaseStream.Put(num3);
+                    this.CorruptData(ref l_Byte);
+                    this.m_BaseStream.Put(l_Byte);
                 }
             }
         }
