@@ -34,7 +34,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         
         /// <summary>Creates a new CFrameworkMessageCommand of the given message type.</summary>
         /// <returns>FRAMEWORK_RESULT.OK on success.</returns>
-        public FRAMEWORK_RESULT Create(UInt16 p_MessageType, ICRC32 p_CRC32)
+        public new FRAMEWORK_RESULT Create(UInt16 p_MessageType, ICRC32 p_CRC32)
         {
             if (base.Create(p_MessageType, p_CRC32) != CRC32MESSAGE_RESULT.OK)
             {
@@ -118,12 +118,12 @@ namespace VELRORA.DEVICE_FRAMEWORK
             base.Deserialize(p_Buffer);
 
 
-            Object l_SignatureSAM3UID;
-            if (DeserializeObject(typeof(SData), out l_SignatureSAM3UID, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
+            Object l_Data;
+            if (DeserializeObject(typeof(SData), out l_Data, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
             {
                 return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
             }
-            m_Data  = (SData)l_SignatureSAM3UID;
+            m_Data  = (SData)l_Data;
 
             return MESSAGE_RESULT.OK;
         }
@@ -133,7 +133,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         public override int GetSizeSerialized()
         {
             // Size is the two-byte command plus the base header.
-            return Marshal.SizeOf(m_Data) + base.GetSizeSerialized(); ;
+            return Marshal.SizeOf(m_Data) + base.GetSizeSerialized();
         }
     }
 }

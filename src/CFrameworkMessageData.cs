@@ -137,7 +137,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 0                       , 
                 p_Buffer.GetBuffer()    , 
                 l_Offset                , 
-                (int)m_Data.m_ValidData);
+                m_Data.m_ValidData);
 
             return MESSAGE_RESULT.OK;
         }
@@ -155,12 +155,12 @@ namespace VELRORA.DEVICE_FRAMEWORK
             base.Deserialize(p_Buffer);
 
             // Deserialize command..
-            Object l_ConfigurePorts;
-            if (DeserializeObject(typeof(SData), out l_ConfigurePorts, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
+            Object l_Data;
+            if (DeserializeObject(typeof(SData), out l_Data, p_Buffer, l_Offset) != MESSAGE_RESULT.OK)
             {
                 return MESSAGE_RESULT.ERR_SERIALIZE_MEMORY_FAIL;
             }
-            m_Data    = (SData)l_ConfigurePorts;
+            m_Data    = (SData)l_Data;
 
             l_Offset    += Marshal.SizeOf(m_Data);
 
@@ -188,7 +188,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 l_Offset                ,
                 m_DataBuffer.GetBuffer(),
                 0,
-                (int)m_Data.m_ValidData);
+                m_Data.m_ValidData);
 
             return MESSAGE_RESULT.OK;
         }
