@@ -78,26 +78,26 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 return false;
             }
 
-            byte[] p_BufferArray1;
-            byte[] p_BufferArray2;
+            byte[] l_BufferArray1;
+            byte[] l_BufferArray2;
 
-            p_BufferArray1 = p_Object1.ObjectName.GetBuffer();
-            p_BufferArray2 = p_Object2.ObjectName.GetBuffer();
-            if(CompareByteArray(p_BufferArray1, p_BufferArray2) == false)
+            l_BufferArray1 = p_Object1.ObjectName.GetBuffer();
+            l_BufferArray2 = p_Object2.ObjectName.GetBuffer();
+            if(CompareByteArray(l_BufferArray1, l_BufferArray2) == false)
             {
                 return false;
             }
 
-            p_BufferArray1 = p_Object1.ObjectVersion.GetBuffer();
-            p_BufferArray2 = p_Object2.ObjectVersion.GetBuffer();
-            if(CompareByteArray(p_BufferArray1, p_BufferArray2) == false)
+            l_BufferArray1 = p_Object1.ObjectVersion.GetBuffer();
+            l_BufferArray2 = p_Object2.ObjectVersion.GetBuffer();
+            if(CompareByteArray(l_BufferArray1, l_BufferArray2) == false)
             {
                 return false;
             }
 
-            p_BufferArray1 = p_Object1.ProtocolVersion.GetBuffer();
-            p_BufferArray2 = p_Object2.ProtocolVersion.GetBuffer();
-            if(CompareByteArray(p_BufferArray1, p_BufferArray2) == false)
+            l_BufferArray1 = p_Object1.ProtocolVersion.GetBuffer();
+            l_BufferArray2 = p_Object2.ProtocolVersion.GetBuffer();
+            if(CompareByteArray(l_BufferArray1, l_BufferArray2) == false)
             {
                 return false;
             }
@@ -120,13 +120,13 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 return false;
             }
 
-            CROCObject p_RocObject = p_Object as CROCObject;
-            if((object)p_RocObject == null)
+            CROCObject l_RocObject = p_Object as CROCObject;
+            if((object)l_RocObject == null)
             {
                 return false;
             }
 
-            return (this == p_RocObject);
+            return (this == l_RocObject);
         }
 
         public bool Equals(CROCObject p_RocObject)
@@ -166,8 +166,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 return false;
             }
 
-            int p_Count = p_Array1.Length;
-            for(int i = 0; i < p_Count; i++)
+            int l_Count = p_Array1.Length;
+            for(int i = 0; i < l_Count; i++)
             {
                 if(p_Array1[i] != p_Array2[i])
                 {

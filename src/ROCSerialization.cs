@@ -14,80 +14,80 @@ namespace VELRORA.DEVICE_FRAMEWORK
     {
         public void Process(ref byte p_Data)
         {
-            byte[] p_Buffer = new byte[] { p_Data };
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = p_Buffer[0];
+            byte[] l_Buffer = new byte[] { p_Data };
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = l_Buffer[0];
         }
 
         public void Process(ref char p_Data)
         {
             // Encoded as one ASCII byte; a character outside ASCII becomes '?'.
-            byte[] p_Buffer = System.Text.Encoding.ASCII.GetBytes(new char[] { p_Data });
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = System.Text.Encoding.ASCII.GetChars(p_Buffer)[0];
+            byte[] l_Buffer = System.Text.Encoding.ASCII.GetBytes(new char[] { p_Data });
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = System.Text.Encoding.ASCII.GetChars(l_Buffer)[0];
         }
 
         public void Process(ref UInt16 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToUInt16(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToUInt16(l_Buffer, 0);
         }
 
         public void Process(ref Int16 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToInt16(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToInt16(l_Buffer, 0);
         }
 
         public void Process(ref UInt32 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToUInt32(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToUInt32(l_Buffer, 0);
         }
 
         public void Process(ref Int32 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToInt32(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToInt32(l_Buffer, 0);
         }
 
         public void Process(ref UInt64 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToUInt64(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToUInt64(l_Buffer, 0);
         }
 
         public void Process(ref Int64 p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToInt64(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToInt64(l_Buffer, 0);
         }
 
         public void Process(ref float p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToSingle(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToSingle(l_Buffer, 0);
         }
 
         public void Process(ref double p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToDouble(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToDouble(l_Buffer, 0);
         }
 
         public void Process(ref bool p_Data)
         {
-            byte[] p_Buffer = BitConverter.GetBytes(p_Data);
-            ProcessData(p_Buffer, p_Buffer.Length);
-            p_Data = BitConverter.ToBoolean(p_Buffer, 0);
+            byte[] l_Buffer = BitConverter.GetBytes(p_Data);
+            ProcessData(l_Buffer, l_Buffer.Length);
+            p_Data = BitConverter.ToBoolean(l_Buffer, 0);
         }
 
         public void Process(ISerializable p_Object)
@@ -101,33 +101,33 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// </summary>
         public static Int32 GetSerializedSize(ISerializable p_Object)
         {
-            var p_Archive = new CArchiveCalculateSize();
-            return p_Archive.CalculateSerializedSize(p_Object);
+            var l_Archive = new CArchiveCalculateSize();
+            return l_Archive.CalculateSerializedSize(p_Object);
         }
 
         public static UInt32 GetCRC32(ISerializable p_Object)
         {
-            CArchiveCalculateCRC32 p_Archive = new CArchiveCalculateCRC32();
-            p_Archive.Create();
-            return p_Archive.CalculateCRC32(p_Object);
+            CArchiveCalculateCRC32 l_Archive = new CArchiveCalculateCRC32();
+            l_Archive.Create();
+            return l_Archive.CalculateCRC32(p_Object);
         }
 
         public static void SerializeToBuffer(ISerializable p_Object, byte[] p_Buffer, int p_BufferSize, out int p_WrittenBytes)
         {
-            var p_Archive = new COutArchiveToBuffer();
-            p_Archive.SerializeObjectToBuffer(p_Object, p_Buffer, p_BufferSize, out p_WrittenBytes);
+            var l_Archive = new COutArchiveToBuffer();
+            l_Archive.SerializeObjectToBuffer(p_Object, p_Buffer, p_BufferSize, out p_WrittenBytes);
         }
 
         public static bool SerializePartiallyToBuffer(ISerializable p_Object, int p_ObjectOffset, byte[] p_Buffer, int p_BufferSize, out int p_WrittenBytes)
         {
-            var p_Archive = new COutArchiveToBuffer();
-            return p_Archive.SerializePartiallyObjectToBuffer(p_Object, p_ObjectOffset, p_Buffer, p_BufferSize, out p_WrittenBytes);
+            var l_Archive = new COutArchiveToBuffer();
+            return l_Archive.SerializePartiallyObjectToBuffer(p_Object, p_ObjectOffset, p_Buffer, p_BufferSize, out p_WrittenBytes);
         }
 
         public static void DeserializeFromBuffer(ISerializable p_Object, byte[] p_Buffer, int p_BufferSize)
         {
-            var p_Archive = new CInArchiveFromBuffer();
-            p_Archive.DeserializeObjectFromBuffer(p_Object, p_Buffer, p_BufferSize);
+            var l_Archive = new CInArchiveFromBuffer();
+            l_Archive.DeserializeObjectFromBuffer(p_Object, p_Buffer, p_BufferSize);
         }
 
         public abstract void ProcessData(byte[] p_Buffer, int p_BufferSize);
