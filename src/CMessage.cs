@@ -104,11 +104,8 @@ namespace VELRORA.DEVICE_FRAMEWORK
 				p_Buffer.AllocateBuffer(m_MessageHeader.m_MessageSize);
 			}
 
-			MESSAGE_RESULT status = MESSAGE_RESULT.OK;
 			// The header always sits at offset 0.
-			status = SerializeObject(m_MessageHeader, p_Buffer, 0);
-
-			return status;
+			return SerializeObject(m_MessageHeader, p_Buffer, 0);
 		}
 		
 		/// <summary>

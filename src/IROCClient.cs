@@ -22,7 +22,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
 		/// <summary>
 		/// Takes exclusive use of the link; always pair it with ReleaseCommunication.
 		/// </summary>
-		void AcquireCommunication(int m_Timeout);
+		void AcquireCommunication(int p_Timeout);
 		void ReleaseCommunication();
 	}
 }
