@@ -41,50 +41,50 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 l_Checksum += l_Line[i];
             }
 
-            if ( p_Line[0] != ':'
-              || l_Line.Length < (0x00 + 5)
-              || l_Line.Length - 5 != l_Line[0]
+            if ( p_Line[(int)INTEL_HEX_LINE.POS_COLON] != ':'
+              || l_Line.Length < (int)INTEL_HEX_LINE.MIN_LENGTH
+              || l_Line.Length - (int)INTEL_HEX_LINE.MIN_LENGTH != l_Line[(int)INTEL_HEX_LINE.POS_DATA_COUNT]
               || l_Checksum != 0x00
-              || l_Line[3] >= 6)
+              || l_Line[(int)INTEL_HEX_LINE.POS_TYPE] >= (int)INTEL_HEX_LINE_TYPE.COUNT)
             {
                 return FILE_CONVERTER.ERR_DATA_CORRUPTED;
             }
 
-            m_Address = (UInt16)((l_Line[1] << 8) + l_Line[2]);
-            m_Type = (INTEL_HEX_LINE_TYPE)l_Line[3];
-            m_Data = new byte[l_Line[0]];
-            Array.Copy(l_Line, 4, m_Data, 0, l_Line[0]);
+            m_Address = (UInt16)((l_Line[(int)INTEL_HEX_LINE.POS_ADDRESS] << 8) + l_Line[(int)INTEL_HEX_LINE.POS_ADDRESS + 1]);
+            m_Type = (INTEL_HEX_LINE_TYPE)l_Line[(int)INTEL_HEX_LINE.POS_TYPE];
+            m_Data = new byte[l_Line[(int)INTEL_HEX_LINE.POS_DATA_COUNT]];
+            Array.Copy(l_Line, (int)INTEL_HEX_LINE.POS_DATA, m_Data, 0, l_Line[(int)INTEL_HEX_LINE.POS_DATA_COUNT]);
 
             switch (m_Type)
             {
                 case INTEL_HEX_LINE_TYPE.DATA:
                     return FILE_CONVERTER.OK;
                 case INTEL_HEX_LINE_TYPE.END_OF_FILE:
-                    if (m_Data.Length != 0)
+                    if (m_Data.Length != (int)INTEL_HEX_LINE.DATA_COUNT_EOF)
                     {
                         return FILE_CONVERTER.ERR_DATA_CORRUPTED;
                     }
                     break;
                 case INTEL_HEX_LINE_TYPE.EXTENDED_LINEAR_ADDRESS:
-                    if (m_Data.Length != 2)
+                    if (m_Data.Length != (int)INTEL_HEX_LINE.DATA_COUNT_ELA)
                     {
                         return FILE_CONVERTER.ERR_DATA_CORRUPTED;
                     }
                     break;
                 case INTEL_HEX_LINE_TYPE.EXTENDED_SEGMENT_ADDRESS:
-                    if (m_Data.Length != 2)
+                    if (m_Data.Length != (int)INTEL_HEX_LINE.DATA_COUNT_ESA)
                     {
                         return FILE_CONVERTER.ERR_DATA_CORRUPTED;
                     }
                     break;
                 case INTEL_HEX_LINE_TYPE.START_LINEAR_ADDRESS:
-                    if (m_Data.Length != 4)
+                    if (m_Data.Length != (int)INTEL_HEX_LINE.DATA_COUNT_SLA)
                     {
                         return FILE_CONVERTER.ERR_DATA_CORRUPTED;
                     }
                     break;
                 case INTEL_HEX_LINE_TYPE.START_SEGMENT_ADDRESS:
-                    if (m_Data.Length != 4)
+                    if (m_Data.Length != (int)INTEL_HEX_LINE.DATA_COUNT_SSA)
                     {
                         return FILE_CONVERTER.ERR_DATA_CORRUPTED;
                     }
