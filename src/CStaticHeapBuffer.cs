@@ -31,7 +31,6 @@ namespace VELRORA.DEVICE_FRAMEWORK
         {
             if (p_Size != this.m_Buffer.Length)
             {
-                this.m_Buffer = null;
                 this.m_Buffer = new byte[p_Size];
             }
         }

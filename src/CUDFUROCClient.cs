@@ -3,8 +3,8 @@ using System;
 namespace VELRORA.DEVICE_FRAMEWORK
 {
     /// <summary>
-    /// Each call holds the communication lock for the whole request and reply. Its function index
-    /// (0 to 6) selects the remote call, and argument order must match the device side.
+    /// Each call holds the communication lock for the whole request and reply. Its UDFU_FUNCTION
+    /// index selects the remote call, and argument order must match the device side.
     /// </summary>
     public class CUDFUROCClient : CROCClientObjectStub_v1, IUDFU
     {
@@ -20,7 +20,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(0);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.REBOOT);
                 WaitForExecution();
             }
             finally
@@ -34,7 +34,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(1);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.START_IMAGE);
                 IOutStream stream = m_ROCClient;
                 stream.Put(p_ID);
                 // Arguments must be flushed before the reply is read, or the device never sees the
@@ -56,7 +56,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(2);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.GET_CONFIGURATION);
                 p_Configuration = new CUDFUBootloaderConfig();
                 ((IInStream)m_ROCClient).Get(p_Configuration);
                 WaitForExecution();
@@ -72,7 +72,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(3);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.READ);
                 IOutStream os = m_ROCClient;
                 os.Put(p_StorageID);
                 os.Put(p_Address);
@@ -98,7 +98,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(4);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.WRITE);
                 IOutStream os = m_ROCClient;
                 os.Put(p_StorageID);
                 os.Put(p_Address);
@@ -121,7 +121,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(5);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.FLUSH);
                 IOutStream os = m_ROCClient;
                 os.Put(p_StorageID);
                 m_ROCClient.Flush();
@@ -141,7 +141,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             AcquireCommunication();
             try
             {
-                SelectInterfaceFunction(6);
+                SelectInterfaceFunction((ushort)UDFU_FUNCTION.VERIFY);
                 IOutStream os = m_ROCClient;
                 os.Put(p_StorageID);
                 os.Put(p_Address);
