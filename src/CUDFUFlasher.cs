@@ -339,7 +339,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 {
                     // Speed is in KiB per second for this one chunk only. Example: 2048 bytes in
                     // 0.5 s give 4.0.
-                    l_TransferSpeed = (double)l_BlockSize / ((double)1024 * (double)duration.TotalSeconds);
+                    l_TransferSpeed = (double)l_BlockSize / (1024 * duration.TotalSeconds);
                 }
                 else
                 {
@@ -356,8 +356,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             }
             if (p_ThrowEvent) OnFlashProcess(100, 0);
 
-            UDFU_RESULT l_FlushResult = m_UDFU.Flush(p_StorageID);
-            return l_FlushResult;
+            return m_UDFU.Flush(p_StorageID);
         }
 
         /// <summary>
@@ -395,7 +394,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
                 double l_TransferSpeed;
                 if (duration.TotalSeconds != 0)
                 {
-                    l_TransferSpeed = (double)l_ReadSize / ((double)1024 * (double)duration.TotalSeconds);
+                    l_TransferSpeed = (double)l_ReadSize / (1024 * duration.TotalSeconds);
                 }
                 else
                 {
