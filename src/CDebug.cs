@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading;
 
 namespace VELRORA.DEVICE_FRAMEWORK
 {
@@ -57,8 +56,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             {
                 int indentLevel = 0;
                 
-                Monitor.Enter(m_SyncRoot);
-                try
+                lock (m_SyncRoot)
                 {
                     if (!m_IndentLevels.ContainsKey(CurrentThreadId))
                     {
@@ -87,10 +85,6 @@ namespace VELRORA.DEVICE_FRAMEWORK
                     }
 
                     m_IndentLevels[CurrentThreadId] = indentLevel;
-                }
-                finally
-                {
-                    Monitor.Exit(m_SyncRoot);
                 }
             }
         }
