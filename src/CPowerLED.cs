@@ -8,10 +8,10 @@ namespace VELRORA.DEVICE_FRAMEWORK
     public partial class CPowerLED : UserControl
     {
         /// <summary>
-        /// One color and one on-time per LED; indexes are the POWER_LED values, so only two LEDs
+        /// One color and one on-time per LED; indexes are the POWER_LED values, so only NUM_LED LEDs
         /// are supported.
         /// </summary>
-        private POWER_LED_COLOR[] m_LedColor = new POWER_LED_COLOR[2];
+        private POWER_LED_COLOR[] m_LedColor = new POWER_LED_COLOR[(int)POWER_LED.NUM_LED];
         private int[] m_LEDTimeMs = new int[] { 500, 500 };
         private POWER_LED m_CurrentLed = POWER_LED._1;
         private System.Timers.Timer m_Timer = new System.Timers.Timer();
@@ -85,7 +85,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         }
 
         /// <summary>
-        /// Steps to the next LED with a nonzero time, wrapping after index 1. If every other LED
+        /// Steps to the next LED with a nonzero time, wrapping after the last one. If every other LED
         /// has time 0 the loop stops back on the current LED, so it keeps showing.
         /// </summary>
         private void m_Timer_Elapsed(object sender, EventArgs e)
@@ -94,7 +94,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             do
             {
                 ++idx;
-                if (idx >= 2)
+                if (idx >= (int)POWER_LED.NUM_LED)
                 {
                     idx = 0;
                 }

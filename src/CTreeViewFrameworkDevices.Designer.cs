@@ -9,7 +9,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
             // Unsubscribes from the device manager, which may outlive this control.
             if (disposing && (m_DeviceManager != null))
             {
-                CDialogConnect_FormClosed(this, null);
+                UnsubscribeDeviceManager(this, null);
             }
             if (disposing && (components != null))
             {

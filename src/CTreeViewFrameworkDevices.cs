@@ -253,7 +253,7 @@ namespace VELRORA.DEVICE_FRAMEWORK
         /// A new delegate for the same method is equal to the subscribed one, so -= removes it.
         /// Called when the control is disposed.
         /// </summary>
-        private void CDialogConnect_FormClosed(object sender, FormClosedEventArgs e)
+        private void UnsubscribeDeviceManager(object sender, FormClosedEventArgs e)
         {
             m_DeviceManager.DeviceAddEvent -= new DeviceEventHandler(OnAddDevice);
             m_DeviceManager.DeviceRemoveEvent -= new DeviceEventHandler(OnRemoveDevice);
