@@ -13,7 +13,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
         private Dictionary<UInt32, CMultiStream> m_Streams = new Dictionary<uint, CMultiStream>();
         private AutoResetEvent m_AckReceivedEvent = new AutoResetEvent(false);
         private AutoResetEvent m_NAckReceivedEvent = new AutoResetEvent(false);
-        private AutoResetEvent m_CorrputedReceivedEvent = new AutoResetEvent(false);
+        private AutoResetEvent m_CorruptedReceivedEvent = new AutoResetEvent(false);
         private AutoResetEvent m_ConnectedEvent = new AutoResetEvent(false);
         private ManualResetEvent m_ClosedEvent = new ManualResetEvent(true);
 
@@ -35,7 +35,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
         public CMultiStreamProtocol() {
             // The order sets the WaitAny indices in Send: 0 ack, 1 nack, 2 corrupted, 3 closed.
-            m_ReceiveWaitEvents = new WaitHandle[] { m_AckReceivedEvent, m_NAckReceivedEvent, m_CorrputedReceivedEvent, m_ClosedEvent };            
+            m_ReceiveWaitEvents = new WaitHandle[] { m_AckReceivedEvent, m_NAckReceivedEvent, m_CorruptedReceivedEvent, m_ClosedEvent };            
         }
 
         public void Dispose() {
@@ -178,7 +178,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
                             break;
                         case (Byte)MULTI_STREAM_CONTROL_FLAG.CORRUPTED:
                             if(m_ReceiveMessage.SequenzeNumber == m_LocalSequenzeNumber) {
-                                m_CorrputedReceivedEvent.Set();
+                                m_CorruptedReceivedEvent.Set();
                             }
                             break;
                         case (Byte)MULTI_STREAM_CONTROL_FLAG.SYNC:
@@ -378,7 +378,7 @@ namespace VELRORA.DEVICE_FRAMEWORK {
 
                 m_AckReceivedEvent.Reset();
                 m_NAckReceivedEvent.Reset();
-                m_CorrputedReceivedEvent.Reset();
+                m_CorruptedReceivedEvent.Reset();
 
                 Int32 tmpSendRetrys = 0;
                     
